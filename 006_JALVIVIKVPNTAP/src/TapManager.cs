@@ -1,0 +1,215 @@
+using log4net;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace JALVIVIK.VPN.TAP
+{
+  public class TapManager
+  {
+    private ILog log = LogManager.GetLogger(typeof (TapInspector));
+    private TapInspector inspector = new TapInspector();
+    private TapFactory factory = new TapFactory();
+    private string minTapVersion = TapSettings.RequiredTapVersion;
+    /// <summary>
+    /// An adapter whose connection id contains any of these, ignoring case, is never checked,
+    /// renamed or removed.
+    /// </summary>
+    private string[] excludedTapNames = new string[3]
+    {
+      "ecatcher",
+      "azure",
+      "mbdialup"
+    };
+
+    public TapStatus Check()
+    {
+      this.inspector.UpdateAdapter();
+      return this.GetTapStatus(this.inspector);
+    }
+
+    /// <summary>
+    /// Removes the adapter only when the status is TAP_OK, which is the only case that returns an
+    /// adapter.
+    /// </summary>
+    public void CleanUp()
+    {
+      this.inspector.UpdateAdapter();
+      TapAdapter adapter = new TapAdapter();
+      if (this.GetTapStatus(this.inspector, out adapter) != TapStatus.TAP_OK || adapter == null)
+        return;
+      this.factory.Remove(adapter);
+    }
+
+    public void CleanUpAll()
+    {
+      this.inspector.UpdateAdapter();
+      foreach (TapAdapter adapter in this.inspector.Adapter)
+      {
+        if (!((IEnumerable<string>) this.excludedTapNames).Any<string>(new Func<string, bool>(adapter.NetConnectionID.ToLower().Contains)))
+          this.factory.Remove(adapter);
+      }
+    }
+
+    /// <summary>
+    /// Repeats list, check and one repair step until the status is OK or a step fails. A step that
+    /// succeeds without changing the status repeats forever.
+    /// </summary>
+    public TapRepairStatus CheckAndRepair()
+    {
+      this.log.Info((object) "Check and repair tap adapter...");
+      while (true)
+      {
+        this.inspector.UpdateAdapter();
+        switch (this.GetTapStatus(this.inspector))
+        {
+          case TapStatus.NO_TAP_FOUND:
+            if (!this.factory.Install())
+              return TapRepairStatus.TAP_INSTALL_FAILED;
+            break;
+          case TapStatus.TAP_VERSION_INVALID:
+            if (!this.factory.Update())
+              return TapRepairStatus.TAP_UPDATE_FAILED;
+            break;
+          case TapStatus.TAP_NAME_NOT_FOUND:
+            // Tries the configured name, then the " #2" and " #3" suffixes; the name that worked
+            // is stored as the current name, which later checks compare against.
+            TapAdapter bestAdapter = this.GetBestAdapter(this.inspector);
+            if (!this.factory.RenameAdapter(bestAdapter, TapSettings.TapName))
+            {
+              if (!this.factory.RenameAdapter(bestAdapter, TapSettings.TapName + " #2"))
+              {
+                if (!this.factory.RenameAdapter(bestAdapter, TapSettings.TapName + " #3"))
+                  return TapRepairStatus.TAP_RENAME_FAILED;
+                TapSettings.CurrentTapName = TapSettings.TapName + " #3";
+              }
+              else
+                TapSettings.CurrentTapName = TapSettings.TapName + " #2";
+            }
+            break;
+          case TapStatus.TAP_FOUND_BUT_INACTIVE:
+            TapAdapter adapter = this.GetBestAdapter(this.inspector);
+            if (!this.factory.EnableTapAdapter(adapter))
+              return TapRepairStatus.TAP_ACTIVATE_FAILED;
+            break;
+          case TapStatus.TAP_OK:
+            return TapRepairStatus.TAP_OK;
+          default:
+            continue;
+        }
+      }
+    }
+
+    private TapStatus GetTapStatus(TapInspector inspector)
+    {
+      TapAdapter adapter = new TapAdapter();
+      return this.GetTapStatus(inspector, out adapter);
+    }
+
+    /// <summary>
+    /// Order matters: first whether any usable adapter exists, then whether any meets the version,
+    /// and only then the adapter carrying the current name.
+    /// </summary>
+    private TapStatus GetTapStatus(TapInspector inspector, out TapAdapter adapter)
+    {
+      this.log.Info((object) "Check tap adapter...");
+      bool flag1 = false;
+      bool flag2 = false;
+      adapter = (TapAdapter) null;
+      if (inspector.Adapter == null || inspector.Adapter.Count == 0)
+      {
+        this.log.Info((object) "No adapter found!");
+        return TapStatus.NO_TAP_FOUND;
+      }
+      foreach (TapAdapter adapter1 in inspector.Adapter)
+      {
+        if (!((IEnumerable<string>) this.excludedTapNames).Any<string>(new Func<string, bool>(adapter1.NetConnectionID.ToLower().Contains)))
+        {
+          flag1 = true;
+          this.log.InfoFormat("Checking adapter {0} {1} for version!", (object) adapter1.NetConnectionID, (object) adapter1.Version);
+          if (inspector.CheckTapVersion(adapter1.Version, this.minTapVersion))
+            flag2 = true;
+        }
+      }
+      if (!flag1)
+      {
+        this.log.InfoFormat("No valid adapter found!");
+        return TapStatus.NO_TAP_FOUND;
+      }
+      if (!flag2)
+      {
+        this.log.InfoFormat("No adapter found with correct version!");
+        return TapStatus.TAP_VERSION_INVALID;
+      }
+      // Only the first non-excluded adapter with the current name decides; if its version is too
+      // low the result is TAP_VERSION_INVALID, even when another adapter passes.
+      foreach (TapAdapter adapter1 in inspector.Adapter)
+      {
+        bool flag3 = false;
+        if (!((IEnumerable<string>) this.excludedTapNames).Any<string>(new Func<string, bool>(adapter1.NetConnectionID.ToLower().Contains)))
+        {
+          if (adapter1.NetConnectionID == TapSettings.CurrentTapName)
+          {
+            this.log.InfoFormat("Found adapter with correct name!");
+            flag3 = true;
+            if (inspector.CheckTapVersion(adapter1.Version, this.minTapVersion))
+            {
+              this.log.InfoFormat("Found adapter with correct version!");
+              if (!inspector.IsAdapterActive(adapter1))
+              {
+                this.log.InfoFormat("Found adapter is inactive!");
+                return TapStatus.TAP_FOUND_BUT_INACTIVE;
+              }
+              adapter = adapter1;
+              this.log.InfoFormat("Found adapter is ok!");
+              return TapStatus.TAP_OK;
+            }
+          }
+          if (flag3)
+          {
+            this.log.InfoFormat("No valid version found!");
+            return TapStatus.TAP_VERSION_INVALID;
+          }
+        }
+      }
+      this.log.InfoFormat("No valid name found!");
+      return TapStatus.TAP_NAME_NOT_FOUND;
+    }
+
+    /// <summary>
+    /// Prefers the adapter with the current name, whatever its version; otherwise the first
+    /// non-excluded adapter that meets the version. Returns null when neither exists.
+    /// </summary>
+    private TapAdapter GetBestAdapter(TapInspector inspector)
+    {
+      TapAdapter tapAdapter1 = (TapAdapter) null;
+      if (inspector.Adapter == null || inspector.Adapter.Count == 0)
+        return tapAdapter1;
+      foreach (TapAdapter adapter in inspector.Adapter)
+      {
+        bool flag = false;
+        if (!((IEnumerable<string>) this.excludedTapNames).Any<string>(new Func<string, bool>(adapter.NetConnectionID.ToLower().Contains)))
+        {
+          if (adapter.NetConnectionID == TapSettings.CurrentTapName)
+          {
+            flag = true;
+            tapAdapter1 = adapter;
+            if (inspector.CheckTapVersion(adapter.Version, this.minTapVersion))
+            {
+              inspector.CheckTapVersion(adapter.Version, this.minTapVersion);
+              return tapAdapter1;
+            }
+          }
+          if (flag)
+            return tapAdapter1;
+        }
+      }
+      foreach (TapAdapter adapter in inspector.Adapter)
+      {
+        if (!((IEnumerable<string>) this.excludedTapNames).Any<string>(new Func<string, bool>(adapter.NetConnectionID.ToLower().Contains)) && inspector.CheckTapVersion(adapter.Version, this.minTapVersion))
+          return adapter;
+      }
+      return (TapAdapter) null;
+    }
+  }
+}

@@ -1,0 +1,107 @@
+using log4net;
+using System;
+using Microsoft.Win32;
+
+namespace JALVIVIK.VPN.TAP
+{
+  public static class TapSettings
+  {
+    private static ILog log = LogManager.GetLogger(typeof (TapSettings));
+    /// <summary>
+    /// On a 64-bit process this starts at the Wow6432Node key, and each getter resets it through
+    /// InitRegKey.
+    /// </summary>
+    private static string awcpRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\AWCP\\Client";
+    private const string AWCP_REG_KEY_32 = "HKEY_LOCAL_MACHINE\\SOFTWARE\\AWCP\\Client";
+    private const string AWCP_REG_KEY_WOW64 = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\AWCP\\Client";
+
+    public static void InitRegKey()
+    {
+      if (IntPtr.Size == 8)
+        TapSettings.awcpRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\AWCP\\Client";
+      else
+        TapSettings.awcpRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\AWCP\\Client";
+      TapSettings.log.Info((object) ("AWCP REG key is: " + TapSettings.awcpRegKey));
+    }
+
+    /// <summary>
+    /// "VPN Network" is used when the value or key is missing or reading it throws. The setter does
+    /// not call InitRegKey.
+    /// </summary>
+    public static string CurrentTapName
+    {
+      get
+      {
+        try
+        {
+          TapSettings.InitRegKey();
+          object obj = Registry.GetValue(TapSettings.awcpRegKey, "CurrentTapName", (object) "VPN Network");
+          if (obj != null)
+            return obj.ToString();
+          return "VPN Network";
+        }
+        catch (Exception ex)
+        {
+          TapSettings.log.Error((object) ("Can't get current tap name from registry " + ex.Message));
+          return "VPN Network";
+        }
+      }
+      set
+      {
+        try
+        {
+          Registry.SetValue(TapSettings.awcpRegKey, "CurrentTapName", (object) value);
+        }
+        catch (Exception ex)
+        {
+          TapSettings.log.Error((object) ("Can't write current tap name to registry: " + ex.Message));
+        }
+      }
+    }
+
+    public static string TapName
+    {
+      get
+      {
+        try
+        {
+          TapSettings.InitRegKey();
+          TapSettings.log.Info((object) ("TapName " + TapSettings.awcpRegKey));
+          object obj = Registry.GetValue(TapSettings.awcpRegKey, "TapName", (object) "VPN Network");
+          if (obj != null)
+          {
+            TapSettings.log.Info((object) ("o " + obj.ToString()));
+            return obj.ToString();
+          }
+          TapSettings.log.Info((object) "o null ");
+          return "VPN Network";
+        }
+        catch (Exception ex)
+        {
+          TapSettings.log.Error((object) ("Can't get tap name from registry: " + ex.Message));
+          return "VPN Network";
+        }
+      }
+    }
+
+    public static string RequiredTapVersion
+    {
+      get
+      {
+        try
+        {
+          TapSettings.InitRegKey();
+          object obj = Registry.GetValue(TapSettings.awcpRegKey, "RequiredTapVersion", (object) "9.0.0.21");
+          if (obj != null)
+            return obj.ToString();
+          return "9.0.0.9";
+        }
+        catch (Exception ex)
+        {
+          TapSettings.log.Error((object) ("Can't get required tap version from registry: " + ex.Message));
+          return "9.0.0.9";
+        }
+      }
+    }
+  }
+}

@@ -1,0 +1,48 @@
+using JALVIVIK.VPN.TAP;
+namespace JALVIVIK.VPNClient
+{
+    class Program
+    {
+        static void Main(string[] args )
+        {
+            System.Console.Out.WriteLine("Updating network adapter. Please do not close this application!");
+            System.Console.Out.WriteLine("Please wait...");
+            TapManager ltap=new TapManager();
+            // The wait notices and the TapManager are created before this check, so they still
+            // appear and run when only usage help is printed.
+            if (args.Length == 0)
+            {
+                System.Console.WriteLine("TapRepair Tool by Northwind Labs");
+                System.Console.WriteLine("Please use -repair to check for errors and repair the adapter");
+                System.Console.WriteLine("Please use -cleanup to delete the tap adapter for this product");
+                System.Console.WriteLine("Please use -check to look for errors");
+                return;
+            }
+            System.Console.WriteLine("Using mode: "+args[0]);
+
+            
+            // Matching is exact and case-sensitive, and only args[0] is read. An unrecognised mode
+            // prints its name and exits without doing anything. -cleanup needs no return, because
+            // no later test can match the same value.
+            if (args[0] == "-cleanup")
+            {
+                ltap.CleanUp();
+            }
+            if (args[0] == "-cleanupall")
+            {
+                ltap.CleanUpAll();
+                return;
+            }
+            if (args[0] == "-repair")
+            {
+                ltap.CheckAndRepair();
+                return;
+            }
+            if (args[0] == "-check")
+            {
+                ltap.Check();
+                return;
+            }
+        }
+    }
+}
