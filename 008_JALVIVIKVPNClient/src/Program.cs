@@ -5,6 +5,7 @@ namespace JALVIVIK.VPNClient
     {
         static void Main(string[] args )
         {
+            log4net.Config.XmlConfigurator.Configure();
             System.Console.Out.WriteLine("Updating network adapter. Please do not close this application!");
             System.Console.Out.WriteLine("Please wait...");
             TapManager ltap=new TapManager();
