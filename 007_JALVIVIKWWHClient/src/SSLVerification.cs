@@ -21,13 +21,17 @@ namespace JALVIVIK.WWH.Client
                                               System.Net.Security.SslPolicyErrors policyErrors)
         {
             X509Certificate2 velretro_st_ca_chain = new X509Certificate2();
-            velretro_st_ca_chain.Import(Resources.velretro_st_ca_chain);
+            velretro_st_ca_chain = new X509Certificate2(Resources.velretro_st_ca_chain);
             X509Certificate2 awcp_root_ca = new X509Certificate2();
-            awcp_root_ca.Import(Resources.awcp_root_ca);
+            awcp_root_ca = new X509Certificate2(Resources.awcp_root_ca);
             X509Certificate2 awcp_sub_ca2 = new X509Certificate2();
-            awcp_sub_ca2.Import(Resources.awcp_sub_ca2);
+            awcp_sub_ca2 = new X509Certificate2(Resources.awcp_sub_ca2);
 
             X509Certificate2 serverCert = new X509Certificate2(certificate);
+            // A new chain over the certificates the server sent, as the given one may not build.
+            X509Chain serverChain = chain;
+            chain = new X509Chain();
+            chain.ChainPolicy.ExtraStore.AddRange(serverChain.ChainPolicy.ExtraStore);
             // Revocation is not checked and the retrieval timeout is zero, so validation never
             // waits on the network.
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;

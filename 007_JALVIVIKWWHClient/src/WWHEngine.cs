@@ -23,6 +23,7 @@ namespace JALVIVIK.WWH.Client
         WWH_SERVER_ERROR,
         TRUST_FAILURE,
         CALL_ERROR,
+        WWH_INVALID_PARAMETER,
     }
 
     /// <summary>

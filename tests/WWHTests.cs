@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using JALVIVIK.WWH.Client;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace JALVIVIK.Tests
+{
+    /// <summary>
+    /// The WWH client (007) against the WWH server's stand-in (stubs/wwh/server), each test with its
+    /// own server on a free port and a copy of the stand-in's data.
+    /// </summary>
+    public class WWHTests : IDisposable
+    {
+        private readonly string dir = Path.Combine(Path.GetTempPath(), "wwh-" + Guid.NewGuid().ToString("N"));
+        private readonly int port;
+        private readonly Process server;
+
+        public WWHTests()
+        {
+            Directory.CreateDirectory(Path.Combine(dir, "data"));
+            foreach (var file in Directory.GetFiles(Path.Combine(Stubs(), "wwh", "data")))
+                File.Copy(file, Path.Combine(dir, "data", Path.GetFileName(file)));
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            server = Process.Start(new ProcessStartInfo(Path.Combine(Stubs(), "wwh", "server"),
+                $"--port {port} --data {dir}/data --outbox {dir}/outbox --log {dir}/wwh.log --sdel 2 --cdel 0")
+                { UseShellExecute = false });
+            Assert.True(Until(() => File.Exists(Path.Combine(dir, "wwh.log"))));
+        }
+
+        public void Dispose()
+        {
+            if (!server.HasExited) server.Kill();
+            Directory.Delete(dir, true);
+        }
+
+        internal static string Stubs([CallerFilePath] string source = "")
+        {
+            return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(source)), "stubs");
+        }
+
+        internal static bool Until(Func<bool> done)
+        {
+            for (int i = 0; i < 100 && !done(); i++) Thread.Sleep(100);
+            return done();
+        }
+
+        /// <summary>
+        /// Makes dir/c.pem and dir/c.p12 (password t) for cn, signed by the stand-in SUB CA, or by
+        /// a CA of its own (dir/ca.pem) when foreignCa.
+        /// </summary>
+        internal static X509Certificate2 MakeCert(string dir, string cn, bool foreignCa)
+        {
+            string ca = foreignCa ? $"{dir}/ca" : Path.Combine(Stubs(), "pki", "subca");
+            string script = "set -e; cd " + dir + ";" +
+                (foreignCa ? "openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=Foreign -keyout ca.key -out ca.pem;" : "") +
+                $"openssl req -new -newkey rsa:2048 -nodes -subj /CN={cn} -keyout c.key -out c.csr;" +
+                $"openssl x509 -req -in c.csr -CA {ca}.pem -CAkey {ca}.key -CAserial serial -CAcreateserial -out c.pem;" +
+                "openssl pkcs12 -export -in c.pem -inkey c.key -out c.p12 -passout pass:t -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1";
+            var p = Process.Start(new ProcessStartInfo("bash", "-c \"" + script + "\"") { UseShellExecute = false, RedirectStandardError = true });
+            p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            return new X509Certificate2(Path.Combine(dir, "c.p12"), "t");
+        }
+
+        private string Log => File.ReadAllText(Path.Combine(dir, "wwh.log"));
+
+        private WWHClient Client(bool foreignCa = false)
+        {
+            return new WWHClient(MakeCert(dir, "DEMOUSER0001", foreignCa), null,
+                new List<Uri> { new Uri($"https://localhost:{port}/default.aspx") });
+        }
+
+        [Fact]
+        public void Heartbeat_ComesOnline_CarriesAPushedCallAndItsAnswer_GoesOfflineWhenServerStops()
+        {
+            var client = Client();
+            WWHFunctionEventArg call = null;
+            client.SubscribeWWHFunctionCallbackEvent(arg =>
+            {
+                call = arg;
+                return new JsonRpcFunctionResponse("[{\"jsonrpc\": \"2.0\", \"result\": \"0\", \"id\": \"7\"}]", arg.Key, arg.Action);
+            });
+            client.StartHeartbeat();
+            try
+            {
+                Assert.True(Until(() => client.Status == WWHStatus.Online));
+                File.WriteAllText(Path.Combine(dir, "outbox", "c.json"), "{\"method\":\"showmessage\",\"params\":{\"message\":\"hi\"},\"id\":\"7\"}");
+
+                Assert.True(Until(() => Log.Contains("answer of DEMOUSER0001 to jsonrpc: [{\"jsonrpc\": \"2.0\", \"result\": \"0\", \"id\": \"7\"}]")));
+                Assert.Equal("call", call.Action);
+                Assert.Equal("jsonrpc", call.Key);
+                Assert.Equal("showmessage", JArray.Parse(call.Parameter)[0]["method"].ToString());
+
+                server.Kill();
+                Assert.True(Until(() => client.Status == WWHStatus.Offline));
+            }
+            finally
+            {
+                client.StopHeartbeat();
+            }
+        }
+
+        [Fact]
+        public void PushFunctions_AnswerFromAndChangeTheServerData()
+        {
+            var client = Client();
+
+            Assert.Equal(WWHERROR.OK, client.GetUserInfo(out UserInfoResponse user));
+            Assert.Equal("demo.user", user.Login);
+            Assert.Equal(1, user.VmCnt);
+            Assert.Contains("\"port\": \"44394\"", client.GetVpnServerList());
+            Assert.Equal(WWHERROR.OK, client.ExtendVm(1, 120));
+            Assert.Contains("\"duration\": 180", File.ReadAllText(Path.Combine(dir, "data", "vms.json")));
+            Assert.Equal(WWHERROR.OK, client.DeleteVm(1));
+            Assert.Equal(WWHERROR.CALL_ERROR, client.DeleteVm(1));
+            Assert.Equal(WWHERROR.OK, client.GetUserInfo(out user));
+            Assert.Equal(0, user.VmCnt);
+        }
+
+        [Fact]
+        public void ClientCertificateOfAnotherCa_IsRefused()
+        {
+            var client = Client(foreignCa: true);
+            client.StartHeartbeat();
+            try
+            {
+                Assert.True(Until(() => Log.Contains("refused a client")));
+                Assert.Equal(WWHStatus.Offline, client.Status);
+                Assert.NotEqual(WWHERROR.OK, client.GetUserInfo(out _));
+            }
+            finally
+            {
+                client.StopHeartbeat();
+            }
+        }
+    }
+
+    /// <summary>
+    /// The rules the WWH client rests on: the certificate pinning, the response parser, the ack payload
+    /// and the server rotation.
+    /// </summary>
+    public class WWHRuleTests
+    {
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void SSLVerification_PassesOnlyAServerChainedToThePinnedCas(bool pinned)
+        {
+            var pki = Path.Combine(WWHTests.Stubs(), "pki");
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "wwh-" + Guid.NewGuid().ToString("N"))).FullName;
+            var chain = new X509Chain();
+            X509Certificate2 cert = new X509Certificate2(Path.Combine(pki, "wwhserver.pem"));
+            chain.ChainPolicy.ExtraStore.Add(new X509Certificate2(Path.Combine(pki, "subca.pem")));
+            if (!pinned)
+            {
+                cert = WWHTests.MakeCert(dir, "localhost", foreignCa: true);
+                chain.ChainPolicy.ExtraStore.Clear();
+                chain.ChainPolicy.ExtraStore.Add(new X509Certificate2(Path.Combine(dir, "ca.pem")));
+            }
+            Directory.Delete(dir, true);
+            Assert.Equal(pinned, SSLVerification.ValidateRemoteCertificate(null, cert, chain, System.Net.Security.SslPolicyErrors.None));
+        }
+
+        [Theory]
+        [InlineData("", 0)]
+        [InlineData("not json", 0)]
+        [InlineData("[{\"action\":\"param\",\"key\":\"sdel\",\"values\":[\"30\"],\"val1\":\"[1]\"},{\"values\":[[1]]},{}]", 1)]
+        public void ResponseParser_KeepsTheEntriesParsedBeforeAFault(string response, int count)
+        {
+            var entries = new WWHResponseParser().ParseReponse(response);
+
+            Assert.Equal(count, entries.Count);
+            Assert.All(entries, e => Assert.Equal(("param", "sdel", "30", "[1]"), (e.Action, e.Key, e.Values[0], e.Parameter)));
+        }
+
+        private class AckProbe : JsonRpcAckCommand
+        {
+            public AckProbe(List<JsonRpcFunctionResponse> responses) : base(null, responses) { }
+            public string Payload => clientResponse;
+        }
+
+        [Fact]
+        public void JsonRpcAck_SkipsMissingAnswersAndEmbedsEachResultAsAString()
+        {
+            var ack = new AckProbe(new List<JsonRpcFunctionResponse>
+                { null, new JsonRpcFunctionResponse("[{\"result\": \"1\"}]", "jsonrpc", "call"), null,
+                  new JsonRpcFunctionResponse("[]", "jsonrpc", "call") });
+
+            var entries = JArray.Parse(ack.Payload);
+            Assert.Equal(2, entries.Count);
+            Assert.Equal("[{\"result\": \"1\"}]", entries[0]["result"].ToString());
+            Assert.Equal("call", entries[1]["action"].ToString());
+        }
+
+        [Fact]
+        public void SessionContext_RotatesThroughTheServerList()
+        {
+            var servers = new List<Uri> { new Uri("https://a/"), new Uri("https://b/"), new Uri("https://c/") };
+            var context = new SessionContext(null, null, servers);
+            var seen = new List<string> { context.CurrentServer.Host };
+            for (int i = 0; i < 3; i++)
+            {
+                context.NextServer();
+                seen.Add(context.CurrentServer.Host);
+            }
+            Assert.Equal(new[] { "a", "b", "c", "a" }, seen);
+        }
+    }
+}
