@@ -431,11 +431,11 @@ namespace JALVIVIK.SCEP
             X509Certificate2 ca = new X509Certificate2();
             if (!v3Mode)
             {
-                ca.Import(caFile);
+                ca = new X509Certificate2(caFile);
             } else
             {
-                ca.Import(caFileV3);
-                ca.Import(subCaFileV3);
+                ca = new X509Certificate2(caFileV3);
+                ca = new X509Certificate2(subCaFileV3);
             }
             
             X509Certificate2 cert = new X509Certificate2(certFile);
