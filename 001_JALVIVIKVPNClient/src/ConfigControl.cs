@@ -759,9 +759,9 @@ namespace JALVIVIK.VPNClient
       {
         BlxScepWizard blxScepWizard = new BlxScepWizard();
         blxScepWizard.ShowDialog();
-        // Only a wizard that reached the Cleanup step refreshes the certificate and restarts WWH.
+        // Only a wizard that reached the Success step refreshes the certificate and restarts WWH.
         // Any earlier exit leaves everything as it was.
-        if (blxScepWizard.CurrentStep == ScepStep.Cleanup)
+        if (blxScepWizard.CurrentStep == ScepStep.Success)
         {
           CertificateHelper.Update();
           GlobalContext.VpnControl.StopWWH();
@@ -773,7 +773,7 @@ namespace JALVIVIK.VPNClient
       {
         UlinkScepWizard ulinkScepWizard = new UlinkScepWizard();
         ulinkScepWizard.ShowDialog();
-        if (ulinkScepWizard.CurrentStep == ScepStep.Cleanup)
+        if (ulinkScepWizard.CurrentStep == ScepStep.Success)
         {
           CertificateHelper.Update();
           GlobalContext.VpnControl.StopWWH();

@@ -89,7 +89,7 @@ namespace JALVIVIK.VPNClient
                 // An empty list leaves SelectedItem null; the catch below reports that as a failed
                 // extension.
                 int time = Convert.ToInt32(cbExtension.SelectedItem.ToString());
-                if (client.ExtendVm(vmId, time*60) != WWHERROR.RET_OK)
+                if (client.ExtendVm(vmId, time*60) != WWHERROR.OK)
                 {
                     MessageBox.Show(Language.VmExtendFailed);
                     this.Close();
@@ -125,7 +125,7 @@ namespace JALVIVIK.VPNClient
 
         void btnDelete_Click(object sender, EventArgs e)
         {
-            if (client.DeleteVm(vmId) != WWHERROR.RET_OK)
+            if (client.DeleteVm(vmId) != WWHERROR.OK)
             {
                 MessageBox.Show(Language.VmDeleteFailed);
                 this.Close();

@@ -98,7 +98,7 @@ namespace JALVIVIK.VPNClient
 				{
 					return wwhClient.Status;
 				}
-                return WWHStatus.WWH_NOT_INITIALIZED;
+                return WWHStatus.Offline;
 			}
 		}
 
@@ -238,7 +238,7 @@ namespace JALVIVIK.VPNClient
 								{
                                     if (GlobalContext.VpnEngine != null)
                                     {
-                                        if (GlobalContext.VpnEngine.CurrentState.State != VpnConnectionState.Connected)
+                                        if (GlobalContext.VpnEngine.CurrentState.State != VpnConnectionState.CONNECTED)
                                         {
                                             GlobalContext.VpnControl.InvokeConnect();
                                         }
@@ -260,7 +260,7 @@ namespace JALVIVIK.VPNClient
                             {
                                 if (GlobalContext.VpnEngine != null)
                                 {
-                                    if (GlobalContext.VpnEngine.CurrentState.State != VpnConnectionState.Connected)
+                                    if (GlobalContext.VpnEngine.CurrentState.State != VpnConnectionState.CONNECTED)
                                     {
                                         GlobalContext.VpnControl.InvokeConnect();
                                     }
@@ -276,7 +276,7 @@ namespace JALVIVIK.VPNClient
 						case "disconnectvpn":
 							if ((GlobalContext.VpnEngine != null))
 							{
-								if (GlobalContext.VpnEngine.CurrentState.State == VpnConnectionState.Connected)
+								if (GlobalContext.VpnEngine.CurrentState.State == VpnConnectionState.CONNECTED)
 								{
 									GlobalContext.VpnControl.InvokeDisconnect();
 								}
@@ -290,7 +290,7 @@ namespace JALVIVIK.VPNClient
 						case "reconnectvpn":
 							if ((GlobalContext.VpnEngine != null))
 							{
-								if (GlobalContext.VpnEngine.CurrentState.State == VpnConnectionState.Connected)
+								if (GlobalContext.VpnEngine.CurrentState.State == VpnConnectionState.CONNECTED)
 								{
 									GlobalContext.VpnControl.InvokeReconnect();
 								}
@@ -446,7 +446,7 @@ namespace JALVIVIK.VPNClient
 			{
                 return wwhClient.CurrentError;
             }
-            return WWHERROR.WWH_SUCCESS;
+            return WWHERROR.OK;
         }
 
         [System.Runtime.InteropServices.DllImport("adsrtcln.dll", ExactSpelling = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode,

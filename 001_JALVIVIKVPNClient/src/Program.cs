@@ -61,6 +61,8 @@ namespace JALVIVIK.VPNClient
                 log.Warn("Another instance is  already running");
                 return;
             }
+            new ServiceHelper().DumpSystemToLog();
+            OVProcessCleanup.KillByID();
             do
             {
                 // FakeLanguage() reads the language the user picked from the dropdown box; empty if it was never changed

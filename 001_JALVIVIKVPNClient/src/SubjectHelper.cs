@@ -1,7 +1,6 @@
 using System.Configuration;
 using System.Windows.Forms;
 using log4net;
-using JALVIVIK.Vpnclient.Cryptography;
 
 
 namespace JALVIVIK.VPNClient
