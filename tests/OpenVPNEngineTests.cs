@@ -111,7 +111,9 @@ namespace JALVIVIK.Tests
             Process.GetProcessById(OpenVPNProcesses().Single()).Kill();
 
             Assert.True(WaitForState(VpnConnectionState.EXITED));
-            Assert.Equal(ErrorType.OpenVpnExited, Assert.Single(errors));
+            // The error follows the EXITED state.
+            Assert.True(SpinWait.SpinUntil(() => { lock (errors) return errors.Count > 0; }, 5000));
+            lock (errors) Assert.Equal(ErrorType.OpenVpnExited, Assert.Single(errors));
         }
 
         [Fact]

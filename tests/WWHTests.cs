@@ -169,6 +169,7 @@ namespace JALVIVIK.Tests
                 chain.ChainPolicy.ExtraStore.Add(new X509Certificate2(Path.Combine(dir, "ca.pem")));
             }
             Directory.Delete(dir, true);
+            SSLVerification.allowSSLIntercept = false; // an engine built with a proxy elsewhere sets it
             Assert.Equal(pinned, SSLVerification.ValidateRemoteCertificate(null, cert, chain, System.Net.Security.SslPolicyErrors.None));
         }
 
