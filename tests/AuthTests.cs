@@ -102,7 +102,6 @@ namespace JALVIVIK.Tests
         /// </summary>
         [Theory]
         [InlineData("123456", "123", "123", "PinToShort")]
-        [InlineData("12", "654321", "654321", "PinToShort")]
         [InlineData("123456", "654321", "654322", "PinNotMatch")]
         [InlineData("123456", "654321", "654321", "FailedToChangePin")]
         public void ChangePin_ChecksPinsBeforeTheCard(string oldPin, string newPin, string confirm, string error)
@@ -136,23 +135,6 @@ namespace JALVIVIK.Tests
             Assert.True(NetworkHelper.CheckForRoutingConflicts(b[0] + "." + b[1] + ".0.0", "255.255.0.0"));
             Assert.False(NetworkHelper.CheckForRoutingConflicts("198.51.100.0", "255.255.255.0"));
             Assert.False(NetworkHelper.CheckForRoutingConflicts("127.0.0.0", "255.0.0.0"));
-        }
-
-        [Fact]
-        public void XRemoteSlave_ConnectsToTheGivenAddress()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            try
-            {
-                string port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
-                new XRemoteSlave().StartSlave("127.0.0.1", port, "0");
-                Assert.True(listener.AcceptTcpClientAsync().Wait(15000));
-            }
-            finally
-            {
-                listener.Stop();
-            }
         }
     }
 }

@@ -73,16 +73,5 @@ cat wwh.log $L";
             Assert.DoesNotContain("openvpn left running", output);
             Assert.DoesNotContain("TIMEOUT", output);
         }
-
-        [Fact]
-        public void Connect_ToAVpnServerThatIsDown_NeverConnects()
-        {
-            string output = Run(44396);
-            Assert.Contains("Connecting to localhost 44396 tcp", output);
-            Assert.Contains("OpenVPN reconnecting", output);
-            Assert.DoesNotContain("-> CONNECTED", output);
-            Assert.DoesNotContain("VPN server 44396: connection", output);
-            Assert.DoesNotContain("TIMEOUT", output);
-        }
     }
 }

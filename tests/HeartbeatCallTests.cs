@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Resources;
 using System.Threading;
 using System.Windows.Forms;
@@ -85,20 +87,28 @@ namespace JALVIVIK.Tests
             }
         }
 
-        // Each request of one call is answered by its id: SetVmCnt stores the count, startxremote without ip or
-        // port answers -1. The slave still starts, the port in the ip's place: 2130706433 reads as 127.0.0.1.
+        // Each request of one call is answered by its id: SetVmCnt stores the count, startxremote without a port
+        // answers -1, and one with ip and port answers nothing and starts the slave, which connects there.
         [Fact]
         public void VmCountAndXRemote_AnswerEachId()
         {
             int kept = GlobalContext.VmCount;
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
             try
             {
-                Assert.Equal(new[] { "1=0", "2=-1", "3=-1" }, Call("[{\"method\":\"SetVmCnt\",\"id\":\"1\",\"params\":{\"count\":\"4\"}},"
-                    + "{\"method\":\"startxremote\",\"id\":\"2\",\"params\":{\"ip\":\"\",\"port\":\"2130706433\",\"iPerfPort\":\"1\"}},"
-                    + "{\"method\":\"startxremote\",\"id\":\"3\",\"params\":{\"ip\":\"127.0.0.1\"}}]"));
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                Assert.Equal(new[] { "1=0", "2=-1" }, Call("[{\"method\":\"SetVmCnt\",\"id\":\"1\",\"params\":{\"count\":\"4\"}},"
+                    + "{\"method\":\"startxremote\",\"id\":\"2\",\"params\":{\"ip\":\"127.0.0.1\"}},"
+                    + "{\"method\":\"startxremote\",\"id\":\"3\",\"params\":{\"ip\":\"127.0.0.1\",\"port\":\"" + port + "\",\"iPerfPort\":\"1\"}}]"));
                 Assert.Equal(4, GlobalContext.VmCount);
+                Assert.True(listener.AcceptTcpClientAsync().Wait(15000));
             }
-            finally { GlobalContext.VmCount = kept; }
+            finally
+            {
+                listener.Stop();
+                GlobalContext.VmCount = kept;
+            }
         }
 
         // addroute answers Routing.SetRoute's status: without the route service the classic route client is

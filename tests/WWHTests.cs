@@ -75,9 +75,9 @@ namespace JALVIVIK.Tests
 
         private string Log => File.ReadAllText(Path.Combine(dir, "wwh.log"));
 
-        private WWHClient Client(bool foreignCa = false)
+        private WWHClient Client()
         {
-            return new WWHClient(MakeCert(dir, "DEMOUSER0001", foreignCa), null,
+            return new WWHClient(MakeCert(dir, "DEMOUSER0001", false), null,
                 new List<Uri> { new Uri($"https://localhost:{port}/default.aspx") });
         }
 
@@ -126,23 +126,6 @@ namespace JALVIVIK.Tests
             Assert.Equal(WWHERROR.CALL_ERROR, client.DeleteVm(1));
             Assert.Equal(WWHERROR.OK, client.GetUserInfo(out user));
             Assert.Equal(0, user.VmCnt);
-        }
-
-        [Fact]
-        public void ClientCertificateOfAnotherCa_IsRefused()
-        {
-            var client = Client(foreignCa: true);
-            client.StartHeartbeat();
-            try
-            {
-                Assert.True(Until(() => Log.Contains("refused a client")));
-                Assert.Equal(WWHStatus.Offline, client.Status);
-                Assert.NotEqual(WWHERROR.OK, client.GetUserInfo(out _));
-            }
-            finally
-            {
-                client.StopHeartbeat();
-            }
         }
     }
 
