@@ -20,6 +20,7 @@ namespace JALVIVIK.Tests
             return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(source)), "stubs", "bin");
         }
 
+        // Enrolling the same name again ("Change profile") replaces the certificate.
         [Fact]
         public void RequestCertificate_PutsCertificateWithKeyIntoUserStore()
         {
@@ -27,6 +28,7 @@ namespace JALVIVIK.Tests
             var cn = "T" + DateTime.Now.ToString("MMddHHmmssf");
             var scep = new ScepManager(ScepUrl, Path.Combine(bin, "sscep.exe"), Path.Combine(bin, "openssl.exe"));
 
+            Assert.Equal(ScepStatus.OK, scep.RequestCertificate(cn));
             Assert.Equal(ScepStatus.OK, scep.RequestCertificate(cn));
 
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);

@@ -405,7 +405,7 @@ namespace JALVIVIK.SCEP
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadWrite);
 
-                foreach (var cert in store.Certificates)
+                foreach (var cert in new X509Certificate2Collection(store.Certificates))
                 {
                     if (cert.Subject.Contains(commonName))
                     {
