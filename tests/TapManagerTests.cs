@@ -51,15 +51,21 @@ namespace JALVIVIK.Tests
             Assert.Contains(": TAP-Win-VPN:", parts[2]);
         }
 
-        [Fact]
-        public void Repair_RenamesAnExistingAdapter_NotAnExcludedOne()
+        // The rename to TapName is stored as CurrentTapName, also when an earlier repair had stored " #2".
+        [Theory]
+        [InlineData("TAP-Win-VPN")]
+        [InlineData("TAP-Win-VPN #2")]
+        public void Repair_RenamesAnExistingAdapter_NotAnExcludedOne(string currentTapName)
         {
-            string output = InNetns("ip tuntap add dev TAP-WinAzure mode tap; ip tuntap add dev TAP-Win-old mode tap; $TR -repair; ip -o link");
+            string output = InNetns("sed -i '/CurrentTapName/s/>TAP-Win-VPN</>" + currentTapName + "</' /etc/mono/registry/LocalMachine/software/wow6432node/awcp/client/values.xml; "
+                + "ip tuntap add dev TAP-WinAzure mode tap; ip tuntap add dev TAP-Win-old mode tap; timeout 20 $TR -repair; ip -o link; "
+                + "cat /etc/mono/registry/LocalMachine/software/wow6432node/awcp/client/values.xml");
             Assert.DoesNotContain("Installing new tap adapter", output);
             Assert.Contains("Found adapter is ok!", output);
             Assert.Contains(": TAP-Win-VPN:", output);
             Assert.Contains(": TAP-WinAzure:", output);
             Assert.DoesNotContain("TAP-Win-old:", output);
+            Assert.Matches("\"CurrentTapName\"\\s+type=\"string\">TAP-Win-VPN<", output);
         }
 
         [Theory]

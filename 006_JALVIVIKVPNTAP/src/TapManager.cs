@@ -86,6 +86,8 @@ namespace JALVIVIK.VPN.TAP
               else
                 TapSettings.CurrentTapName = TapSettings.TapName + " #2";
             }
+            else
+              TapSettings.CurrentTapName = TapSettings.TapName;
             break;
           case TapStatus.TAP_FOUND_BUT_INACTIVE:
             TapAdapter adapter = this.GetBestAdapter(this.inspector);
