@@ -7,7 +7,10 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using System.Windows.Forms;
+using JALVIVIK.VPNClient;
 using JALVIVIK.WWH.Client;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -126,6 +129,58 @@ namespace JALVIVIK.Tests
             Assert.Equal(WWHERROR.CALL_ERROR, client.DeleteVm(1));
             Assert.Equal(WWHERROR.OK, client.GetUserInfo(out user));
             Assert.Equal(0, user.VmCnt);
+        }
+
+        // ExtendVmDialog calls HeartbeatClient on the UI thread: the WinForms SynchronizationContext is set and
+        // no message loop runs while the call waits. It still answers within the server delay.
+        [Fact]
+        public void HeartbeatClientCall_FromABlockedUiThread_Answers()
+        {
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            X509Certificate2 cert = null;
+            RegistryKey machine = Registry.LocalMachine.CreateSubKey(@"Software\MELLARA\Client");
+            RegistryKey user = Registry.CurrentUser.CreateSubKey(@"Software\velretro\blx");
+            object keptServer = machine.GetValue("WWHServer"), keptCn = user.GetValue("CurrentCN");
+            var settings = new SettingsManager("", "");
+            AuthenticationType keptType = settings.GetAuthenticationType();
+            machine.SetValue("WWHServer", $"https://localhost:{port}/default.aspx");
+            user.SetValue("CurrentCN", "DEMOUSER0001");
+            settings.SetAuthenticationType(AuthenticationType.SoftwareCertificate);
+            var heartbeat = new HeartbeatClient();
+            try
+            {
+                // Mono's store hands about one key in sixteen (a leading zero byte in a private part) on to its TLS
+                // in a form that it refuses, and the certificate read back has no key: such a certificate is made anew.
+                for (int i = 0; i < 5 && !(CertificateHelper.GetCert() is X509Certificate2 stored && stored.HasPrivateKey); i++)
+                {
+                    if (cert != null) store.Remove(cert);
+                    cert = MakeCert(dir, "DEMOUSER0001", false);
+                    Process.Start(new ProcessStartInfo("certmgr", $"-importKey -c -p t My {dir}/c.p12") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
+                    store.Add(cert);
+                }
+                heartbeat.StartWWH();
+                WWHERROR result = WWHERROR.CALL_ERROR;
+                var ui = new Thread(() =>
+                {
+                    SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                    result = heartbeat.ExtendVm(1, 60);
+                });
+                ui.Start();
+                Assert.True(ui.Join(10000));
+                Assert.Equal(WWHERROR.OK, result);
+                Assert.Contains("extendVm by DEMOUSER0001", Log);
+            }
+            finally
+            {
+                machine.SetValue("WWHServer", keptServer);
+                if (keptCn == null) user.DeleteValue("CurrentCN", false);
+                else user.SetValue("CurrentCN", keptCn);
+                if (keptType != AuthenticationType.Unkown) settings.SetAuthenticationType(keptType);
+                if (cert != null) store.Remove(cert);
+                store.Close();
+                heartbeat.StopWWH();
+            }
         }
     }
 

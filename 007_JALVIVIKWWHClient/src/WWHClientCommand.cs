@@ -116,6 +116,9 @@ namespace JALVIVIK.WWH.Client
                 }
             }
 
+            // Mono continues the request on the caller's SynchronizationContext (a UI thread blocked in WaitOne): start it without one.
+            SynchronizationContext callerContext = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
             try
             {
                 // The event is reset before the async call, so WaitOne cannot pass on a signal
@@ -149,7 +152,10 @@ namespace JALVIVIK.WWH.Client
                 log.ErrorFormat("Command Error: {0}", ex.Message);
                 error = WWHERROR.CONNECT_FAILED;
                 return false;
-            } 
+            } finally
+            {
+                SynchronizationContext.SetSynchronizationContext(callerContext);
+            }
             // Blocks until RequestFinished sets the event; success and serverResponse are only
             // valid after this point.
             allDone.WaitOne();
