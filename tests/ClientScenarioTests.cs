@@ -18,7 +18,7 @@ namespace JALVIVIK.Tests
         // $PORT: the VPN server port that the WWH server lists once its VPN server listens on 44394.
         const string Script = @"exec 2>&1
 R=$PWD; W=$(mktemp -d); export HOME=$W TMPDIR=$W MONO_IOMAP=all LD_LIBRARY_PATH=$R/stubs/lib; cd $W; cp -r $R/stubs/wwh/data .
-openssl req -new -newkey rsa:2048 -nodes -subj /CN=DEMOUSER0001 -keyout c.key -out c.csr 2>/dev/null
+$R/stubs/bin/openssl.exe req -new -newkey rsa:2048 -nodes -subj /CN=DEMOUSER0001 -keyout c.key -out c.csr 2>/dev/null
 openssl x509 -req -in c.csr -CA $R/stubs/pki/subca.pem -CAkey $R/stubs/pki/subca.key -CAcreateserial -CAserial s -out c.cer 2>/dev/null
 openssl pkcs12 -export -in c.cer -inkey c.key -out c.p12 -passout pass:t -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
 certmgr -importKey -c -p t My c.p12 >/dev/null; certmgr -add -c My c.cer >/dev/null

@@ -67,7 +67,7 @@ namespace JALVIVIK.Tests
             string ca = foreignCa ? $"{dir}/ca" : Path.Combine(Stubs(), "pki", "subca");
             string script = "set -e; cd " + dir + ";" +
                 (foreignCa ? "openssl req -x509 -newkey rsa:2048 -nodes -subj /CN=Foreign -keyout ca.key -out ca.pem;" : "") +
-                $"openssl req -new -newkey rsa:2048 -nodes -subj /CN={cn} -keyout c.key -out c.csr;" +
+                $"{Stubs()}/bin/openssl.exe req -new -newkey rsa:2048 -nodes -subj /CN={cn} -keyout c.key -out c.csr;" +
                 $"openssl x509 -req -in c.csr -CA {ca}.pem -CAkey {ca}.key -CAserial serial -CAcreateserial -out c.pem;" +
                 "openssl pkcs12 -export -in c.pem -inkey c.key -out c.p12 -passout pass:t -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1";
             var p = Process.Start(new ProcessStartInfo("bash", "-c \"" + script + "\"") { UseShellExecute = false, RedirectStandardError = true });
@@ -150,15 +150,9 @@ namespace JALVIVIK.Tests
             var heartbeat = new HeartbeatClient();
             try
             {
-                // Mono's store hands about one key in sixteen (a leading zero byte in a private part) on to its TLS
-                // in a form that it refuses, and the certificate read back has no key: such a certificate is made anew.
-                for (int i = 0; i < 5 && !(CertificateHelper.GetCert() is X509Certificate2 stored && stored.HasPrivateKey); i++)
-                {
-                    if (cert != null) store.Remove(cert);
-                    cert = MakeCert(dir, "DEMOUSER0001", false);
-                    Process.Start(new ProcessStartInfo("certmgr", $"-importKey -c -p t My {dir}/c.p12") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
-                    store.Add(cert);
-                }
+                cert = MakeCert(dir, "DEMOUSER0001", false);
+                Process.Start(new ProcessStartInfo("certmgr", $"-importKey -c -p t My {dir}/c.p12") { UseShellExecute = false, RedirectStandardOutput = true }).WaitForExit();
+                store.Add(cert);
                 heartbeat.StartWWH();
                 WWHERROR result = WWHERROR.CALL_ERROR;
                 var ui = new Thread(() =>
