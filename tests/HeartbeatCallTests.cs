@@ -88,7 +88,7 @@ namespace JALVIVIK.Tests
         }
 
         // Each request of one call is answered by its id: SetVmCnt stores the count, startxremote without a port
-        // answers -1, and one with ip and port answers nothing and starts the slave, which connects there.
+        // answers -1, and one with ip and port answers 0 and starts the slave, which connects there.
         [Fact]
         public void VmCountAndXRemote_AnswerEachId()
         {
@@ -98,7 +98,7 @@ namespace JALVIVIK.Tests
             try
             {
                 int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                Assert.Equal(new[] { "1=0", "2=-1" }, Call("[{\"method\":\"SetVmCnt\",\"id\":\"1\",\"params\":{\"count\":\"4\"}},"
+                Assert.Equal(new[] { "1=0", "2=-1", "3=0" }, Call("[{\"method\":\"SetVmCnt\",\"id\":\"1\",\"params\":{\"count\":\"4\"}},"
                     + "{\"method\":\"startxremote\",\"id\":\"2\",\"params\":{\"ip\":\"127.0.0.1\"}},"
                     + "{\"method\":\"startxremote\",\"id\":\"3\",\"params\":{\"ip\":\"127.0.0.1\",\"port\":\"" + port + "\",\"iPerfPort\":\"1\"}}]"));
                 Assert.Equal(4, GlobalContext.VmCount);
@@ -127,7 +127,7 @@ namespace JALVIVIK.Tests
         }
 
         // showmessage shows the text on its own thread; ShowVmMessage opens the extension dialog over the
-        // client's window. Both answer 0 at once.
+        // client's window, also for less than a minute to add. Both answer 0 at once.
         [Fact]
         public void Messages_OpenTheirDialogs()
         {
@@ -139,7 +139,7 @@ namespace JALVIVIK.Tests
                 using (OnOpen<ExtendVmDialog>(d => { vm = Find<Label>(d, "lblVmValue").Text; d.Close(); }))
                 {
                     Assert.Equal(new[] { "1=0", "2=0" }, Call("[{\"method\":\"showmessage\",\"id\":\"1\",\"params\":{\"message\":\"hello\"}},"
-                        + "{\"method\":\"ShowVmMessage\",\"id\":\"2\",\"params\":{\"vmName\":\"vm7\",\"deviceName\":\"router\",\"vmId\":7,\"maxAddDuration\":120}}]"));
+                        + "{\"method\":\"ShowVmMessage\",\"id\":\"2\",\"params\":{\"vmName\":\"vm7\",\"deviceName\":\"router\",\"vmId\":7,\"maxAddDuration\":30}}]"));
                     for (int i = 0; i < 100 && vm == null; i++, Thread.Sleep(50))
                         Application.DoEvents();
                 }

@@ -52,6 +52,7 @@ namespace JALVIVIK.VPNClient
                 rkey = Registry.CurrentUser.OpenSubKey(@"Software\velretro\blx");
                 // A missing key or value throws here and is swallowed, which leaves cn empty.
                 cn = rkey.GetValue("CurrentCN").ToString();
+                rkey.Close();
             }
             catch (Exception)
             {
@@ -69,6 +70,7 @@ namespace JALVIVIK.VPNClient
                 foreach (X509Certificate c in x509Store.Certificates)
                     if (c.Subject.Contains(cn))
                         cert = c;
+                x509Store.Close();
             }
             catch (Exception)
             {
@@ -119,6 +121,7 @@ namespace JALVIVIK.VPNClient
                             JALVIVIK.VPNClient.Smartcard.PinCryptoHelper.SetPinForSmartcard(certSubject);
                     }
                 }
+                x509Store.Close();
             }
             catch (Exception)
             {
@@ -379,6 +382,9 @@ namespace JALVIVIK.VPNClient
                                 {
                                     pCertContext = WinCrypt.CertCreateCertificateContext(X509_ASN_ENCODING | PKCS_7_ASN_ENCODING, pbCertEncoded, (int)dwCertSize);
                                     cert = new X509Certificate2(pCertContext);
+                                    // Each certificate passes or fails the checks on its own.
+                                    isOrganizationNameCorrect = false;
+                                    isUnitNameCorrect = false;
 
                                     iLog.Debug("Found a certificate");
 
@@ -494,6 +500,9 @@ namespace JALVIVIK.VPNClient
                         }
                     }
                     else iLog.ErrorFormat("CryptAcquireContext (2) failed.");
+                    // Each call shrinks dwcbName to the name it returned, so the buffer's full
+                    // size is given again for the next name.
+                    dwcbName = (uint)cspName.Capacity;
                 } while (WinCrypt.CryptGetProvParam(hCryptProv, PROV_PARAM, cspName, ref dwcbName, dwEnumContainerFlags));
 
                 if (hCryptProv != IntPtr.Zero)

@@ -29,9 +29,9 @@ namespace JALVIVIK.VPNClient
         {
             error.Date = DateTime.Now;
 
-            // An exact repeat of the current error returns here without refreshing Expiration, so
-            // a repeated error still expires ten seconds after it was first accepted.
-            if (currentError != null && error.Message == currentError.Message && error.Priority == currentError.Priority && error.Type == currentError.Type)
+            // An exact repeat of the current, unexpired error returns here without refreshing
+            // Expiration, so a repeated error still expires ten seconds after it was first accepted.
+            if (currentError != null && currentError.Expiration >= DateTime.Now && error.Message == currentError.Message && error.Priority == currentError.Priority && error.Type == currentError.Type)
             {
                 return;
             }

@@ -61,7 +61,7 @@ namespace JALVIVIK.VPNClient
         /// <summary>
         /// The value is divided by 60, truncating, and whole steps 1..n are offered; the extend
         /// handler multiplies back by 60. E.g. 330 gives 5, items 1..5, and choosing 3 sends 180.
-        /// Below 60 the list stays empty and setting index 0 throws; a second call appends
+        /// Below 60 the list stays empty and nothing is selected; a second call appends
         /// duplicates.
         /// </summary>
         public void SetMaxDuration(int maxDuration)
@@ -71,7 +71,8 @@ namespace JALVIVIK.VPNClient
             {
                 cbExtension.Items.Add(i);
             }
-            cbExtension.SelectedIndex = 0;
+            if (cbExtension.Items.Count > 0)
+                cbExtension.SelectedIndex = 0;
         }
 
         public void SetHeartbeatClient(HeartbeatClient client)

@@ -56,6 +56,7 @@ namespace JALVIVIK.VPNClient
                 //Try to get WWHHost from Registry
                 Microsoft.Win32.RegistryKey otherInstancesSubKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\MELLARA\\Client");
                 string wwhHost = otherInstancesSubKey.GetValue("WWHServer").ToString();
+                otherInstancesSubKey.Close();
                 wwhHostList.Add(new Uri(wwhHost));
             }
             catch (Exception)
@@ -326,6 +327,7 @@ namespace JALVIVIK.VPNClient
                             if(xremoteIP == "" || xremotePort == 0)
                             {
                                 rpcResponse += "{\"jsonrpc\": \"2.0\", \"result\": \"-1\", \"id\": \"" + rpcId + "\"},";
+                                break;
                             }
 							String curDir = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
 							String curDir2 = System.IO.Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
@@ -333,6 +335,7 @@ namespace JALVIVIK.VPNClient
 
 							var xremote = new XRemoteSlave();
 							xremote.StartSlave(xremoteIP, "" + xremotePort, "" + xremoteIPerfPort);
+							rpcResponse += "{\"jsonrpc\": \"2.0\", \"result\": \"0\", \"id\": \"" + rpcId + "\"},";
 
 							string appPath = (string)Microsoft.Win32.Registry.GetValue(regKey, "InstallFolder", null);
 							break;

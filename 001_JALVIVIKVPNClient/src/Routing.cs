@@ -40,6 +40,8 @@ namespace JALVIVIK.VPNClient
 
         private static IntPtr m_hRouteClient = IntPtr.Zero;
 
+        private static readonly object m_routeClientLock = new object();
+
         /// <summary>
         /// Returns at once. The task is not kept, so callers cannot wait for the disconnect or see
         /// its exceptions.
@@ -59,21 +61,27 @@ namespace JALVIVIK.VPNClient
         public static void DisconnectService()
         {
             // The handle is reset to zero after disconnecting, so repeated calls do nothing.
-            if (m_hRouteClient != IntPtr.Zero)
+            lock (m_routeClientLock)
             {
-                RouteMgmtClientDisconnect(m_hRouteClient);
-                m_hRouteClient = IntPtr.Zero;
+                if (m_hRouteClient != IntPtr.Zero)
+                {
+                    RouteMgmtClientDisconnect(m_hRouteClient);
+                    m_hRouteClient = IntPtr.Zero;
+                }
             }
         }
 
         public static void DisconnectConnectService()
         {
-            DisconnectService();
-            // The flag stays set while the native connect runs, so the classic fallback in
-            // SetRoute waits for the new handle.
-            mgmtActionInProgress = true;
-            m_hRouteClient = RouteMgmtClientConnect(0);
-            mgmtActionInProgress = false;
+            lock (m_routeClientLock)
+            {
+                DisconnectService();
+                // The flag stays set while the native connect runs, so the classic fallback in
+                // SetRoute waits for the new handle.
+                mgmtActionInProgress = true;
+                m_hRouteClient = RouteMgmtClientConnect(0);
+                mgmtActionInProgress = false;
+            }
         }
 
         public static void AddStandardRoute(string gateway)

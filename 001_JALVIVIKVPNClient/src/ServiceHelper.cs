@@ -51,13 +51,14 @@ namespace JALVIVIK.VPNClient
             // Any failure ends the dump early, but the closing banner is still logged.
             try
             {
-                RegistryKey cardKeys = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography\\Calais\\SmartCards");
-                // Smart card entries are skipped for the Telsarel client, and also when OpenSubKey
-                // returns null because the key is absent.
-                if (!GlobalContext.IsTelsarelClient() && cardKeys != null)
+                using (RegistryKey cardKeys = Registry.LocalMachine.OpenSubKey("SOFTWARE\\Microsoft\\Cryptography\\Calais\\SmartCards"))
                 {
-                    Traverse(cardKeys, 0);
-                    cardKeys.Close();
+                    // Smart card entries are skipped for the Telsarel client, and also when
+                    // OpenSubKey returns null because the key is absent.
+                    if (!GlobalContext.IsTelsarelClient() && cardKeys != null)
+                    {
+                        Traverse(cardKeys, 0);
+                    }
                 }
                 log.Info("");
                 // The state is logged by its enum name, e.g. "...(x86) INSTALLSTATE_LOCAL" when
@@ -149,7 +150,8 @@ namespace JALVIVIK.VPNClient
                     printValues(key);
                     // A subkey that has vanished gives null and throws in the nested call; the
                     // empty catch skips it and carries on with the rest.
-                    Traverse(key.OpenSubKey(s), indent++);
+                    using (RegistryKey subkey = key.OpenSubKey(s))
+                        Traverse(subkey, indent++);
                 }
                 catch {}
             }

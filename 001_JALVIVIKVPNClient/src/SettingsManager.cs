@@ -316,8 +316,9 @@ namespace JALVIVIK.VPNClient
             {
 
                 RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\AWCP\\Client");
-                type = (AuthenticationType)key.GetValue("AuthenticationType");
+                object value = key.GetValue("AuthenticationType");
                 key.Close();
+                type = (AuthenticationType)value;
 
             }
             catch (Exception)
@@ -477,6 +478,7 @@ namespace JALVIVIK.VPNClient
                     // Passing false makes deleting an absent Run value a no-op instead of
                     // throwing.
                     key.DeleteValue("AWCP-Vpn-Client", false);
+                    key.Close();
                 }
             }
             catch (Exception ex)

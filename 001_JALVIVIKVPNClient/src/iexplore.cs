@@ -33,6 +33,8 @@ namespace JALVIVIK.VPNClient
 
         public bool Start(string url) {
             bool iExplRet = false;
+            if (oIExplorerBin != null)
+                oIExplorerBin.Dispose();
             oIExplorerBin = new Process();
             oIExplorerBin.StartInfo.FileName = strProgramsPath + "\\Internet Explorer\\iexplore.exe";
 
@@ -47,11 +49,6 @@ namespace JALVIVIK.VPNClient
             log.Debug("Working dir is: " + oIExplorerBin.StartInfo.WorkingDirectory);
 
             oIExplorerBin.StartInfo.CreateNoWindow = false;
-            // Major version 6 and above asks for elevation with the "runas" verb, so the user may
-            // be shown a consent prompt.
-            if (Environment.OSVersion.Version.Major >= 6) {
-                oIExplorerBin.StartInfo.Verb = "runas";
-            }
             try
             {
                 // The assignment sets iExplRet as well as testing it; it stays false when Start
