@@ -20,24 +20,41 @@ namespace JALVIVIK.Tests
             return Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(source)), "stubs", "bin");
         }
 
-        // Enrolling the same name again ("Change profile") replaces the certificate.
+        private static X509Certificate2[] TakeCertificates(string cn)
+        {
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadWrite);
+            var certs = store.Certificates.Cast<X509Certificate2>().Where(c => c.Subject.Contains(cn)).ToArray();
+            foreach (var cert in certs)
+                store.Remove(cert);
+            store.Close();
+            return certs;
+        }
+
+        // Enrolling the same name again ("Change profile") replaces the certificate of that name, not one
+        // whose name only holds it, and leaves no key file behind.
         [Fact]
         public void RequestCertificate_PutsCertificateWithKeyIntoUserStore()
         {
             var bin = StubBin();
             var cn = "T" + DateTime.Now.ToString("MMddHHmmssf");
             var scep = new ScepManager(ScepUrl, Path.Combine(bin, "sscep.exe"), Path.Combine(bin, "openssl.exe"));
-
-            Assert.Equal(ScepStatus.OK, scep.RequestCertificate(cn));
-            Assert.Equal(ScepStatus.OK, scep.RequestCertificate(cn));
-
+            var dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "scep-" + cn)).FullName;
             var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             store.Open(OpenFlags.ReadWrite);
-            var cert = store.Certificates.Cast<X509Certificate2>().Single(c => c.Subject.Contains(cn));
-            store.Remove(cert);
+            store.Add(WWHTests.MakeCert(dir, cn + "-old", false));
             store.Close();
+            Directory.Delete(dir, true);
+
+            Assert.Equal(ScepStatus.OK, scep.RequestCertificate(cn));
+            Assert.Equal(ScepStatus.OK, scep.RequestCertificate(cn));
+
+            var certs = TakeCertificates(cn);
+            Assert.Equal(2, certs.Length);
+            var cert = certs.Single(c => c.GetNameInfo(X509NameType.SimpleName, false) == cn);
             Assert.True(cert.HasPrivateKey);
             Assert.Contains("SUB CA", cert.Issuer);
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "awcpcert.p12")));
         }
 
         [Fact]

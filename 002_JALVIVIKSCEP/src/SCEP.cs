@@ -79,6 +79,7 @@ namespace JALVIVIK.SCEP
             File.Delete(csrFile);
             File.Delete(certFile);
             File.Delete(csrConfigFile);
+            File.Delete(p12File);
         }
 
         public bool GetCa()
@@ -147,7 +148,7 @@ namespace JALVIVIK.SCEP
                 {
                     subCaFileV3 = caFile + "-0";
                 }
-                else if (cert.Subject.Contains("ROOT"))
+                else if (cert.Subject.Contains("Root"))
                 {
                     caFileV3 = caFile + "-0";
                 }
@@ -183,7 +184,7 @@ namespace JALVIVIK.SCEP
                 cert = new X509Certificate2(caFile + "-3");
                 if (cert.Subject.Contains("RA"))
                 {
-                    ra1FileV3 = caFile + "-3";
+                    ra2FileV3 = caFile + "-3";
                 }
                 else if (cert.Subject.Contains("SUB"))
                 {
@@ -217,13 +218,13 @@ namespace JALVIVIK.SCEP
             if (!CreateLocalCSRConfigFile(commonName))
             {
                 CleanUp();
-                return ScepStatus.GET_CA_FAILED;
+                return ScepStatus.CSR_FAILED;
             }
 
             if (!CreateLocalCSRFile(commonName))
             {
                 CleanUp();
-                return ScepStatus.GET_CA_FAILED;
+                return ScepStatus.CSR_FAILED;
             }
 
             if (!EnrollCertificate(commonName))
@@ -400,27 +401,31 @@ namespace JALVIVIK.SCEP
                 return false;
             }
 
+            X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
             try
             {
-                X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 store.Open(OpenFlags.ReadWrite);
 
+                // The new certificate is loaded first, so a p12 that fails to load keeps the old one.
+                var realCert = new X509Certificate2(p12File, passphrase, X509KeyStorageFlags.PersistKeySet);
                 foreach (var cert in new X509Certificate2Collection(store.Certificates))
                 {
-                    if (cert.Subject.Contains(commonName))
+                    if (cert.GetNameInfo(X509NameType.SimpleName, false) == commonName)
                     {
                         store.Remove(cert);
                     }
                 }
-                var realCert = new X509Certificate2(p12File, passphrase, X509KeyStorageFlags.PersistKeySet);
                 store.Add(realCert);
-                store.Close();
             }
             catch (Exception ex)
             {
 
                 log.Error("Can't import certificate into store: " + ex.Message);
                 return false;
+            }
+            finally
+            {
+                store.Close();
             }
             log.Info("Import certificate... ok");
             return true;
@@ -442,7 +447,7 @@ namespace JALVIVIK.SCEP
 
             if (DateTime.Now < cert.NotBefore)
             {
-                System.Threading.Thread.Sleep((int)(cert.NotBefore.Subtract(DateTime.Now).Seconds + 5) * 1000);
+                System.Threading.Thread.Sleep((int)(cert.NotBefore.Subtract(DateTime.Now).TotalSeconds + 5) * 1000);
             }
 
             var chain = new X509Chain
