@@ -3,7 +3,10 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography.X509Certificates;
+using System.Windows.Forms;
 using JALVIVIK.SCEP;
+using JALVIVIK.SCEP.GUI;
+using Microsoft.Win32;
 using Xunit;
 
 namespace JALVIVIK.Tests
@@ -55,6 +58,50 @@ namespace JALVIVIK.Tests
             Assert.True(cert.HasPrivateKey);
             Assert.Contains("SUB CA", cert.Issuer);
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), "awcpcert.p12")));
+        }
+
+        // The wizard as the settings page shows it: Next, the code, Next. The request runs on its own thread,
+        // and the wizard ends on Success with the certificate installed and its name stored.
+        [Fact]
+        public void Wizard_EnrolsTheCode()
+        {
+            var cn = "W" + DateTime.Now.ToString("MMddHHmmssf");
+            const string BlxKey = @"HKEY_CURRENT_USER\Software\velretro\blx";
+            object kept = Registry.GetValue(BlxKey, "CurrentCN", null);
+            var wizard = new BlxScepWizard();
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            int ticks = 0;
+            timer.Tick += (s, e) =>
+            {
+                var next = (Button)wizard.Controls.Find("btnNext", true).Single();
+                if (wizard.CurrentStep == ScepStep.Welcome)
+                {
+                    next.PerformClick();
+                    wizard.Controls.Find("tbCommonName", true).Single().Text = cn;
+                    next.PerformClick();
+                }
+                else if (wizard.CurrentStep != ScepStep.Request || ++ticks == 300)
+                {
+                    timer.Stop();
+                    wizard.Close();
+                }
+            };
+            timer.Start();
+            try
+            {
+                wizard.ShowDialog();
+                Assert.Equal(ScepStep.Success, wizard.CurrentStep);
+                Assert.Equal(cn, Registry.GetValue(BlxKey, "CurrentCN", null));
+                Assert.Single(TakeCertificates(cn));
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.CurrentUser.CreateSubKey(@"Software\velretro\blx"))
+                {
+                    if (kept == null) key.DeleteValue("CurrentCN", false);
+                    else key.SetValue("CurrentCN", kept);
+                }
+            }
         }
 
         [Fact]

@@ -165,11 +165,11 @@ namespace JALVIVIK.SCEP.GUI
                     }
 
                     // The request runs on a separate thread so the form keeps responding. That
-                    // thread sets Error or Success and redraws through Invoke.
+                    // thread sets Error or Success and redraws through Invoke, so Request is set
+                    // before it starts.
+                    this.currentStep = ScepStep.Request;
                     this.scepThread = new Thread(this.RequestCertificate);
                     this.scepThread.Start();
-
-                    this.currentStep = ScepStep.Request;
                     break;
                 case ScepStep.Request:
                     this.currentStep = ScepStep.Success;
@@ -240,8 +240,14 @@ namespace JALVIVIK.SCEP.GUI
                 this.currentStep = ScepStep.Success;
             }
 
-            // for gui thread safety
-            this.Invoke(new Action(() => this.UpdateUi()));
+            // for gui thread safety; a form closed meanwhile has no window left to redraw
+            try
+            {
+                this.Invoke(new Action(() => this.UpdateUi()));
+            }
+            catch (InvalidOperationException)
+            {
+            }
         }
 
         /// <summary>
