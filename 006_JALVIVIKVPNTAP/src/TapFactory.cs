@@ -98,7 +98,7 @@ namespace JALVIVIK.VPN.TAP
       // early.
       string arguments = "interface set interface name=\"" + TapFactory.StripQuotes(adapter.NetConnectionID) + "\" newname=\"" + TapFactory.StripQuotes(newName) + "\"";
       ProcessStartInfo startInfo = new ProcessStartInfo("netsh", arguments);
-      Process process = new Process();
+      using Process process = new Process();
       process.StartInfo = startInfo;
       this.log.InfoFormat("netsh cmd: {0}", (object) arguments);
       // Version 6 and above gets the "runas" verb so netsh is started elevated.
@@ -136,7 +136,7 @@ namespace JALVIVIK.VPN.TAP
     {
       this.log.InfoFormat("Installing new tap adapter...");
       bool flag = false;
-      Process process = new Process();
+      using Process process = new Process();
       string str = (string) Registry.GetValue(this.openVpnRegKey, "Path", (object) null);
       // When the "Path" value is missing nothing is started, and the method returns false after
       // logging success.
@@ -182,7 +182,7 @@ namespace JALVIVIK.VPN.TAP
     {
       bool flag = false;
       this.log.InfoFormat("Updating tap adapter...");
-      Process process = new Process();
+      using Process process = new Process();
       string str = (string) Registry.GetValue(this.openVpnRegKey, "Path", (object) null);
       if (str != null)
       {
@@ -230,7 +230,7 @@ namespace JALVIVIK.VPN.TAP
         this.log.Info((object) "No hardware id found!");
         return false;
       }
-      Process process = new Process();
+      using Process process = new Process();
       string str = (string) Registry.GetValue(this.openVpnRegKey, "Path", (object) null);
       if (str != null)
       {
@@ -276,12 +276,13 @@ namespace JALVIVIK.VPN.TAP
     }
 
     /// <summary>
-    /// Needs the ManagementObject from a WMI listing; adapters from the .NET fallback have none.
+    /// Needs the ManagementObject from a WMI listing; adapters from the .NET fallback have none and
+    /// fail here. Enable returns 0 on success.
     /// </summary>
     public bool EnableTapAdapterByWMI(TapAdapter adapter)
     {
       this.log.InfoFormat("Enabling TAP adapter {0} using wmi...", (object) adapter.NetConnectionID);
-      if (adapter.ManagementObject.InvokeMethod("enable", (object[]) null) == null)
+      if (adapter.ManagementObject == null || Convert.ToUInt32(adapter.ManagementObject.InvokeMethod("enable", (object[]) null)) != 0U)
       {
         this.log.Info((object) "Enabling TAP adapter failed...");
         return false;
@@ -296,7 +297,7 @@ namespace JALVIVIK.VPN.TAP
       this.log.InfoFormat("Enabling TAP adapter {0} using netsh...", (object) adapter.NetConnectionID);
       string arguments = "interface set interface \"" + TapFactory.StripQuotes(adapter.NetConnectionID) + "\" enable";
       ProcessStartInfo startInfo = new ProcessStartInfo("netsh", arguments);
-      Process process = new Process();
+      using Process process = new Process();
       process.StartInfo = startInfo;
       if (Environment.OSVersion.Version.Major >= 6)
         process.StartInfo.Verb = "runas";

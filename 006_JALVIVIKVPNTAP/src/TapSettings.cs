@@ -25,8 +25,7 @@ namespace JALVIVIK.VPN.TAP
     }
 
     /// <summary>
-    /// "VPN Network" is used when the value or key is missing or reading it throws. The setter does
-    /// not call InitRegKey.
+    /// "VPN Network" is used when the value or key is missing or reading it throws.
     /// </summary>
     public static string CurrentTapName
     {
@@ -50,6 +49,7 @@ namespace JALVIVIK.VPN.TAP
       {
         try
         {
+          TapSettings.InitRegKey();
           Registry.SetValue(TapSettings.awcpRegKey, "CurrentTapName", (object) value);
         }
         catch (Exception ex)
@@ -94,12 +94,12 @@ namespace JALVIVIK.VPN.TAP
           object obj = Registry.GetValue(TapSettings.awcpRegKey, "RequiredTapVersion", (object) "9.0.0.21");
           if (obj != null)
             return obj.ToString();
-          return "9.0.0.9";
+          return "9.0.0.21";
         }
         catch (Exception ex)
         {
           TapSettings.log.Error((object) ("Can't get required tap version from registry: " + ex.Message));
-          return "9.0.0.9";
+          return "9.0.0.21";
         }
       }
     }
