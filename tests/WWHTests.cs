@@ -36,7 +36,7 @@ namespace JALVIVIK.Tests
             port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             server = Process.Start(new ProcessStartInfo(Path.Combine(Stubs(), "wwh", "server"),
-                $"--port {port} --data {dir}/data --outbox {dir}/outbox --log {dir}/wwh.log --sdel 2 --cdel 0")
+                $"--port {port} --data {dir}/data --outbox {dir}/outbox --log {dir}/wwh.log --sdel 30 --cdel 1")
                 { UseShellExecute = false });
             Assert.True(Until(() => File.Exists(Path.Combine(dir, "wwh.log"))));
         }
@@ -84,10 +84,15 @@ namespace JALVIVIK.Tests
                 new List<Uri> { new Uri($"https://localhost:{port}/default.aspx") });
         }
 
+        // Each status subscriber hears Online. Stopped while a heartbeat is held and started again, the
+        // heartbeat goes on past its first client delay.
         [Fact]
         public void Heartbeat_ComesOnline_CarriesAPushedCallAndItsAnswer_GoesOfflineWhenServerStops()
         {
             var client = Client();
+            int online = 0;
+            client.SubscribeWWHStatusChangedEvent(arg => { if (arg.NewStatus == WWHStatus.Online) Interlocked.Increment(ref online); });
+            client.SubscribeWWHStatusChangedEvent(arg => { if (arg.NewStatus == WWHStatus.Online) Interlocked.Increment(ref online); });
             WWHFunctionEventArg call = null;
             client.SubscribeWWHFunctionCallbackEvent(arg =>
             {
@@ -97,7 +102,11 @@ namespace JALVIVIK.Tests
             client.StartHeartbeat();
             try
             {
-                Assert.True(Until(() => client.Status == WWHStatus.Online));
+                Assert.True(Until(() => online == 2 && Log.Contains("acknowledged cdel")));
+                Thread.Sleep(2000);
+                client.StopHeartbeat();
+                client.StartHeartbeat();
+                Assert.True(Until(() => online == 4));
                 File.WriteAllText(Path.Combine(dir, "outbox", "c.json"), "{\"method\":\"showmessage\",\"params\":{\"message\":\"hi\"},\"id\":\"7\"}");
 
                 Assert.True(Until(() => Log.Contains("answer of DEMOUSER0001 to jsonrpc: [{\"jsonrpc\": \"2.0\", \"result\": \"0\", \"id\": \"7\"}]")));
@@ -129,6 +138,45 @@ namespace JALVIVIK.Tests
             Assert.Equal(WWHERROR.CALL_ERROR, client.DeleteVm(1));
             Assert.Equal(WWHERROR.OK, client.GetUserInfo(out user));
             Assert.Equal(0, user.VmCnt);
+        }
+
+        // A server that takes the login and resets the connection in the middle of its answer's body.
+        private const string BrokenServer = @"import socket, ssl, struct, sys, time
+pki = sys.argv[1]
+open('chain.pem', 'w').write(open(pki + '/wwhserver.pem').read() + open(pki + '/subca.pem').read())
+context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
+context.load_cert_chain('chain.pem', pki + '/wwhserver.key')
+listener = socket.create_server(('127.0.0.1', 0))
+print(listener.getsockname()[1], flush=True)
+while True:
+    conn = context.wrap_socket(listener.accept()[0], server_side=True)
+    request = b''
+    while b'\r\n\r\n' not in request:
+        request += conn.recv(4096)
+    conn.sendall(b'HTTP/1.1 200 OK\r\nContent-Length: 100\r\n\r\n[{')
+    time.sleep(0.5)
+    conn.setsockopt(socket.SOL_SOCKET, socket.SO_LINGER, struct.pack('ii', 1, 0))
+    conn.close()
+";
+
+        [Fact]
+        public void Login_ToAServerThatBreaksOffItsAnswer_Fails()
+        {
+            File.WriteAllText(Path.Combine(dir, "broken.py"), BrokenServer);
+            var broken = Process.Start(new ProcessStartInfo("python3", $"broken.py {Stubs()}/pki")
+                { UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = dir });
+            var client = new WWHClient(MakeCert(dir, "DEMOUSER0001", false), null,
+                new List<Uri> { new Uri($"https://localhost:{broken.StandardOutput.ReadLine()}/default.aspx") });
+            client.StartHeartbeat();
+            try
+            {
+                Assert.True(Until(() => client.CurrentError == WWHERROR.CONNECT_FAILED));
+            }
+            finally
+            {
+                client.StopHeartbeat();
+                broken.Kill();
+            }
         }
 
         // ExtendVmDialog calls HeartbeatClient on the UI thread: the WinForms SynchronizationContext is set and
@@ -227,12 +275,12 @@ namespace JALVIVIK.Tests
         public void JsonRpcAck_SkipsMissingAnswersAndEmbedsEachResultAsAString()
         {
             var ack = new AckProbe(new List<JsonRpcFunctionResponse>
-                { null, new JsonRpcFunctionResponse("[{\"result\": \"1\"}]", "jsonrpc", "call"), null,
+                { null, new JsonRpcFunctionResponse("[{\"result\": \"C:\\\\x \\\"1\\\"\"}]", "jsonrpc", "call"), null,
                   new JsonRpcFunctionResponse("[]", "jsonrpc", "call") });
 
             var entries = JArray.Parse(ack.Payload);
             Assert.Equal(2, entries.Count);
-            Assert.Equal("[{\"result\": \"1\"}]", entries[0]["result"].ToString());
+            Assert.Equal("[{\"result\": \"C:\\\\x \\\"1\\\"\"}]", entries[0]["result"].ToString());
             Assert.Equal("call", entries[1]["action"].ToString());
         }
 

@@ -27,9 +27,9 @@ namespace JALVIVIK.WWH.Client
                     {
                         clientResponse += ",";
                     }
-                    // The result is embedded as a JSON string, so inner double quotes are escaped
-                    // to keep the array parseable.
-                    string jsonResponse = functionResponse.JsonResponse.Replace("\"", "\\\""); 
+                    // The result is embedded as a JSON string, so inner backslashes and double quotes
+                    // are escaped to keep the array parseable.
+                    string jsonResponse = functionResponse.JsonResponse.Replace("\\", "\\\\").Replace("\"", "\\\""); 
                     clientResponse += "{\"key\":\"" + functionResponse.Key + "\",\"result\":\"" + jsonResponse + "\",\"error\":null,\"action\":\"" + functionResponse.action + "\",\"val1\":\"\"  }";
                     first = false;                    
                 }

@@ -11,7 +11,7 @@ namespace JALVIVIK.WWH.Client
 {
     /// <summary>
     /// Base for all commands: it posts clientResponse to CurrentServer plus queryString using the
-    /// client certificate, then blocks until the async response arrives.
+    /// client certificate, then blocks until the async response arrives or the request times out.
     /// </summary>
     public class WWHClientCommand
     {
@@ -73,9 +73,10 @@ namespace JALVIVIK.WWH.Client
             {
                 try
                 {
-                    Stream requestStream = request.GetRequestStream();
-                    requestStream.Write(data, 0, data.Length);
-                    requestStream.Close();
+                    using (Stream requestStream = request.GetRequestStream())
+                    {
+                        requestStream.Write(data, 0, data.Length);
+                    }
                 } catch (WebException ex)
                 {
                     if (ex.Status == WebExceptionStatus.NameResolutionFailure)
@@ -157,8 +158,15 @@ namespace JALVIVIK.WWH.Client
                 SynchronizationContext.SetSynchronizationContext(callerContext);
             }
             // Blocks until RequestFinished sets the event; success and serverResponse are only
-            // valid after this point.
-            allDone.WaitOne();
+            // valid after this point. BeginGetResponse ignores request.Timeout, so the wait keeps
+            // to it and a request still open then is aborted.
+            if (!allDone.WaitOne(request.Timeout))
+            {
+                log.Error("Executing WWH Command failed: no response in time");
+                error = WWHERROR.CONNECT_TIMEOUT;
+                request.Abort();
+                return false;
+            }
             if (serverResponse != "")
             {
                 log.Info("Command OK. Response is: " + serverResponse);
@@ -181,7 +189,8 @@ namespace JALVIVIK.WWH.Client
         }
 
         /// <summary>
-        /// Completion callback: it must call allDone.Set on every exit, or Execute blocks forever.
+        /// Completion callback: it must call allDone.Set on every exit, or Execute waits out the
+        /// whole timeout.
         /// </summary>
         private void RequestFinished(IAsyncResult result)
         {
@@ -195,6 +204,7 @@ namespace JALVIVIK.WWH.Client
                 if (ex.Status == WebExceptionStatus.Timeout)
                 {
                     log.Error("Executing WWH Command failed: " + ex.Message);
+                    error = WWHERROR.CONNECT_TIMEOUT;
                     success = false;
                     allDone.Set();
                     return;
@@ -209,6 +219,7 @@ namespace JALVIVIK.WWH.Client
                 {
                     HttpWebResponse failedResponse = (HttpWebResponse)ex.Response;
                     int statusCode = (int)failedResponse.StatusCode;
+                    failedResponse.Close();
                     // A 403 means the server refused the client certificate, so it maps to
                     // AUTH_FAILED.
                     if (statusCode == 403)
@@ -228,6 +239,10 @@ namespace JALVIVIK.WWH.Client
                     {
                         error = WWHERROR.SC_CRITICAL;
                     }
+                    else
+                    {
+                        error = WWHERROR.CONNECT_FAILED;
+                    }
                 }
                 log.Error("Executing WWH Command failed: " + ex.Message);
                 success = false;
@@ -239,17 +254,34 @@ namespace JALVIVIK.WWH.Client
             // serverResponse unchanged.
             if (httpResult != null && httpResult.StatusCode == HttpStatusCode.OK)
             {
-                using (Stream stream = httpResult.GetResponseStream())
+                try
                 {
-                    using (StreamReader reader = new StreamReader(stream))
+                    using (Stream stream = httpResult.GetResponseStream())
                     {
-                        serverResponse = reader.ReadToEnd();
+                        using (StreamReader reader = new StreamReader(stream))
+                        {
+                            serverResponse = reader.ReadToEnd();
+                        }
                     }
                 }
-                httpResult.Close();
+                catch (Exception ex)
+                {
+                    // The connection broke while the body was read.
+                    log.Error("Executing WWH Command failed: " + ex.Message);
+                    error = WWHERROR.CONNECT_FAILED;
+                    success = false;
+                    allDone.Set();
+                    return;
+                }
+                finally
+                {
+                    httpResult.Close();
+                }
             }
             else
             {
+                if (httpResult != null)
+                    httpResult.Close();
                 log.Error("Executing WWH Command failed: No Response found!");
                 success = false;
                 allDone.Set();

@@ -159,7 +159,9 @@ namespace JALVIVIK.WWH.Client
             try
             {
                 // Each call creates a new loop thread. The status field is not reset here, so the
-                // loop resumes from whatever status was last recorded.
+                // loop resumes from whatever status was last recorded. A stop signal that the last
+                // loop never waited for is cleared, so the new loop does not end at its first wait.
+                evtWwhThreadThreadStop.Reset();
                 wwhThread = new Thread(HeartbeatLoop);
                 wwhThread.Start();
             }
@@ -179,9 +181,11 @@ namespace JALVIVIK.WWH.Client
         {
             // The running command is aborted first so a pending request does not hold up the
             // thread join below.
-            if (currentCmd != null)
+            // Read once: the heartbeat thread may clear currentCmd at any time.
+            WWHClientCommand cmd = currentCmd;
+            if (cmd != null)
             {
-                currentCmd.Abort();
+                cmd.Abort();
                 currentCmd = null;
             }
             // If the heartbeat was never started there is nothing to stop, and true is returned.
@@ -477,9 +481,11 @@ namespace JALVIVIK.WWH.Client
         {
             if (this.WWHStatusChangedEventHandler != null)
             {
-                // BeginInvoke runs the handler asynchronously, so subscribers do not block the
-                // heartbeat thread, and their exceptions are not seen here.
-                this.WWHStatusChangedEventHandler.BeginInvoke(arg, null, null);
+                // BeginInvoke runs each handler asynchronously, so subscribers do not block the
+                // heartbeat thread, and their exceptions are not seen here. BeginInvoke takes a
+                // delegate with a single target, so each subscriber gets its own call.
+                foreach (WWHStatusChangedEventHandler handler in this.WWHStatusChangedEventHandler.GetInvocationList())
+                    handler.BeginInvoke(arg, null, null);
             }
         }
 
