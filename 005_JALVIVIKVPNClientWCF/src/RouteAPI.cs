@@ -193,14 +193,18 @@ namespace JALVIVIK.VPN.Client.WCF
         {
             log.InfoFormat("DeleteRoutes");
 
-            foreach (Ip4RouteEntry route in activeRoutes)
+            int flag = 0;
+            // A route that could not be deleted stays in the list, and its status is returned.
+            foreach (Ip4RouteEntry route in activeRoutes.ToArray())
             {
-                DeleteRoute(route);
+                int status = DeleteRoute(route);
+                if (status == 0)
+                    activeRoutes.Remove(route);
+                else
+                    flag = status;
             }
 
-            activeRoutes.Clear();
-
-            return 0;
+            return flag;
         }
 
         public int SetRoute(string network, string mask, string gateway, int interfaceId)

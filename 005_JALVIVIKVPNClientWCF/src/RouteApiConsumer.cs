@@ -18,6 +18,7 @@ namespace JALVIVIK.VPN.Client.WCF
                 JALVIVIK.VPN.Client.WCF.IRouteAPI routeAPIProxy = channelFactory.CreateChannel();
 
                 flag = routeAPIProxy.SetRoute(network, mask, gateway, interfaceId);            
+                channelFactory.Close();
             }
 
             catch (Exception)
@@ -32,6 +33,7 @@ namespace JALVIVIK.VPN.Client.WCF
                     JALVIVIK.VPN.Client.WCF.IRouteAPI routeAPIProxy = channelFactory.CreateChannel();
 
                     flag = routeAPIProxy.SetRoute(network, mask, gateway, interfaceId);
+                    channelFactory.Close();
                 }
                 catch (Exception err2)
                 {
@@ -53,6 +55,7 @@ namespace JALVIVIK.VPN.Client.WCF
                 JALVIVIK.VPN.Client.WCF.IRouteAPI routeAPIProxy = channelFactory.CreateChannel();
 
                 flag = routeAPIProxy.DeleteRoutes();
+                channelFactory.Close();
 
             }
             catch (Exception)
@@ -66,6 +69,7 @@ namespace JALVIVIK.VPN.Client.WCF
                     JALVIVIK.VPN.Client.WCF.IRouteAPI routeAPIProxy = channelFactory.CreateChannel();
 
                     flag = routeAPIProxy.DeleteRoutes();
+                    channelFactory.Close();
 
                 }
                 catch (Exception err2)
