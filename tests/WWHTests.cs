@@ -91,8 +91,9 @@ namespace JALVIVIK.Tests
         {
             var client = Client();
             int online = 0;
-            client.SubscribeWWHStatusChangedEvent(arg => { if (arg.NewStatus == WWHStatus.Online) Interlocked.Increment(ref online); });
-            client.SubscribeWWHStatusChangedEvent(arg => { if (arg.NewStatus == WWHStatus.Online) Interlocked.Increment(ref online); });
+            WWHStatusChangedEventHandler onOnline = arg => { if (arg.NewStatus == WWHStatus.Online) Interlocked.Increment(ref online); };
+            client.SubscribeWWHStatusChangedEvent(onOnline);
+            client.SubscribeWWHStatusChangedEvent(onOnline);
             WWHFunctionEventArg call = null;
             client.SubscribeWWHFunctionCallbackEvent(arg =>
             {
