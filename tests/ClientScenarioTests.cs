@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Runtime.CompilerServices;
 using Xunit;
 
 namespace JALVIVIK.Tests
@@ -13,11 +11,8 @@ namespace JALVIVIK.Tests
     /// </summary>
     public class ClientScenarioTests
     {
-        static string Root([CallerFilePath] string file = "") => Path.GetDirectoryName(Path.GetDirectoryName(file));
-
         // $PORT: the VPN server port that the WWH server lists once its VPN server listens on 44394.
-        const string Script = @"exec 2>&1
-R=$PWD; W=$(mktemp -d); export HOME=$W TMPDIR=$W MONO_IOMAP=all LD_LIBRARY_PATH=$R/stubs/lib; cd $W; cp -r $R/stubs/wwh/data .
+        const string Script = @"R=$PWD; W=$(mktemp -d); export HOME=$W TMPDIR=$W MONO_IOMAP=all LD_LIBRARY_PATH=$R/stubs/lib; cd $W; cp -r $R/stubs/wwh/data .
 $R/stubs/bin/openssl.exe req -new -newkey rsa:2048 -nodes -subj /CN=DEMOUSER0001 -keyout c.key -out c.csr 2>/dev/null
 openssl x509 -req -in c.csr -CA $R/stubs/pki/subca.pem -CAkey $R/stubs/pki/subca.key -CAcreateserial -CAserial s -out c.cer 2>/dev/null
 openssl pkcs12 -export -in c.cer -inkey c.key -out c.p12 -passout pass:t -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1
@@ -44,21 +39,8 @@ cat wwh.log $L";
 
         static string Run(int port)
         {
-            Process.Start(Path.Combine(Root(), "stubs/seed-registry")).WaitForExit();
-            var psi = new ProcessStartInfo(Path.Combine(Root(), "stubs/netns"), "bash -s")
-            {
-                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Root()
-            };
-            psi.EnvironmentVariables["PORT"] = port.ToString();
-            psi.EnvironmentVariables["CLIENT"] = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JALVIVIK.VPNClient.exe");
-            using (var p = Process.Start(psi))
-            {
-                p.StandardInput.Write(Script + "\n");
-                p.StandardInput.Close();
-                string output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return output;
-            }
+            return TapManagerTests.InNetns(Script, ("PORT", port.ToString()),
+                ("CLIENT", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "JALVIVIK.VPNClient.exe")));
         }
 
         [Fact]

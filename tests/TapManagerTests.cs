@@ -15,8 +15,11 @@ namespace JALVIVIK.Tests
     {
         static string Root([CallerFilePath] string file = "") => Path.GetDirectoryName(Path.GetDirectoryName(file));
 
-        /// <summary>Runs the bash script in a new private network namespace; $TR runs TapRepair.exe. Returns all output.</summary>
-        static string InNetns(string script)
+        /// <summary>
+        /// Runs the bash script in a new private network namespace, with env added to its environment;
+        /// $TR runs TapRepair.exe. Returns all output.
+        /// </summary>
+        internal static string InNetns(string script, params (string Name, string Value)[] env)
         {
             Process.Start(Path.Combine(Root(), "stubs/seed-registry")).WaitForExit();
             var psi = new ProcessStartInfo(Path.Combine(Root(), "stubs/netns"), "bash -s")
@@ -25,6 +28,8 @@ namespace JALVIVIK.Tests
             };
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             psi.EnvironmentVariables["TR"] = "timeout 60 mono " + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TapRepair.exe");
+            foreach (var (name, value) in env)
+                psi.EnvironmentVariables[name] = value;
             using (var p = Process.Start(psi))
             {
                 p.StandardInput.Write("exec 2>&1\n" + script + "\n");
