@@ -6,10 +6,10 @@ set -eu
 cd "$(dirname "$0")"
 stubs/seed-registry
 make -s -C stubs
-dotnet build 001_JALVIVIKVPNClient -nologo -v q
+dotnet build JALVIVIK.VPNClient -nologo -v q
 exec stubs/netns bash -c '
   data=$(mktemp -d) && cp stubs/wwh/data/*.json "$data"
   stubs/wwh/server --data "$data" > /dev/null & server=$!
   MONO_IOMAP=all LD_LIBRARY_PATH="$PWD/stubs/lib" xvfb-run -a -s "-screen 0 1024x768x24" \
-    mono 001_JALVIVIKVPNClient/bin/Debug/net48/JALVIVIK.VPNClient.exe "$@"
+    mono JALVIVIK.VPNClient/bin/Debug/net48/JALVIVIK.VPNClient.exe "$@"
   kill $server' client "$@"
