@@ -31,23 +31,23 @@ namespace JALVIVIK.VPN.TAP
       // has no "Path" value.
       if (IntPtr.Size == 8)
       {
-        this.openVpnRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\velretro\\OpenVPN";
-        if ((string) Registry.GetValue(this.openVpnRegKey, "Path", (object) null) == null)
-          this.openVpnRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\velretro\\OpenVPN";
-        this.ddinst = "ddinstx64.exe";
+        this.openVpnRegKey = TapFactory.OVPN_REG_KEY_WOW64;
+        if ((string) Registry.GetValue(this.openVpnRegKey, "Path", null) == null)
+          this.openVpnRegKey = TapFactory.OVPN_REG_KEY_32;
+        this.ddinst = TapFactory.DDINST_X64;
         if (this.IsWinXP())
-          this.tapDriverInf = "drivers\\ndis5\\x64\\OemWin2k.inf";
+          this.tapDriverInf = TapFactory.NDIS5_X64;
         else
-          this.tapDriverInf = "drivers\\ndis6\\x64\\OemVista.inf";
+          this.tapDriverInf = TapFactory.NDIS6_X64;
       }
       else
       {
-        this.openVpnRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\velretro\\OpenVPN";
-        this.ddinst = "ddinst.exe";
+        this.openVpnRegKey = TapFactory.OVPN_REG_KEY_32;
+        this.ddinst = TapFactory.DDINST_X86;
         if (this.IsWinXP())
-          this.tapDriverInf = "drivers\\ndis5\\x86\\OemWin2k.inf";
+          this.tapDriverInf = TapFactory.NDIS5_X86;
         else
-          this.tapDriverInf = "drivers\\ndis6\\x86\\OemVista.inf";
+          this.tapDriverInf = TapFactory.NDIS6_X86;
       }
     }
 
@@ -63,7 +63,7 @@ namespace JALVIVIK.VPN.TAP
 
     public bool RenameAdapterByWMI(TapAdapter adapter, string newName)
     {
-      this.log.InfoFormat("Renaming TAP adapter {0} to {1} using wmi...", (object) adapter.NetConnectionID, (object) newName);
+      this.log.InfoFormat("Renaming TAP adapter {0} to {1} using wmi...", adapter.NetConnectionID, newName);
       try
       {
         if (adapter.ManagementObject != null)
@@ -71,28 +71,28 @@ namespace JALVIVIK.VPN.TAP
           // Privileges are enabled on the scope before Put, which writes the new NetConnectionID
           // back to the system.
           adapter.ManagementObject.Scope.Options.EnablePrivileges = true;
-          adapter.ManagementObject.SetPropertyValue("NetConnectionID", (object) newName);
+          adapter.ManagementObject.SetPropertyValue("NetConnectionID", newName);
           if (adapter.ManagementObject.Put() == null)
           {
-            this.log.Error((object) "WMI put failed!");
+            this.log.Error("WMI put failed!");
             return false;
           }
-          this.log.Error((object) "Rename ok!");
+          this.log.Error("Rename ok!");
           return true;
         }
-        this.log.Error((object) "Missing management object! Rename failed!");
+        this.log.Error("Missing management object! Rename failed!");
         return false;
       }
       catch (Exception ex)
       {
-        this.log.ErrorFormat("Rename failed: {0}", (object) ex.Message);
+        this.log.ErrorFormat("Rename failed: {0}", ex.Message);
         return false;
       }
     }
 
     public bool RenameAdapterByNetsh(TapAdapter adapter, string newName)
     {
-      this.log.InfoFormat("Renaming TAP adapter {0} to {1} using netsh...", (object) adapter.NetConnectionID, (object) newName);
+      this.log.InfoFormat("Renaming TAP adapter {0} to {1} using netsh...", adapter.NetConnectionID, newName);
       bool flag = false;
       // Double quotes are removed from both names so they cannot end the quoted netsh arguments
       // early.
@@ -100,7 +100,7 @@ namespace JALVIVIK.VPN.TAP
       ProcessStartInfo startInfo = new ProcessStartInfo("netsh", arguments);
       using Process process = new Process();
       process.StartInfo = startInfo;
-      this.log.InfoFormat("netsh cmd: {0}", (object) arguments);
+      this.log.InfoFormat("netsh cmd: {0}", arguments);
       // Version 6 and above gets the "runas" verb so netsh is started elevated.
       if (Environment.OSVersion.Version.Major >= 6)
         process.StartInfo.Verb = "runas";
@@ -112,17 +112,17 @@ namespace JALVIVIK.VPN.TAP
         {
           process.WaitForExit();
           flag = process.ExitCode == 0;
-          this.log.InfoFormat("netsh exit code: {0}", (object) flag);
+          this.log.InfoFormat("netsh exit code: {0}", flag);
         }
         else
         {
-          this.log.Info((object) "netsh start failed");
+          this.log.Info("netsh start failed");
           return false;
         }
       }
       catch (Exception ex)
       {
-        this.log.ErrorFormat("Rename failed: {0}", (object) ex.Message);
+        this.log.ErrorFormat("Rename failed: {0}", ex.Message);
         return false;
       }
       return flag;
@@ -137,12 +137,12 @@ namespace JALVIVIK.VPN.TAP
       this.log.InfoFormat("Installing new tap adapter...");
       bool flag = false;
       using Process process = new Process();
-      string str = (string) Registry.GetValue(this.openVpnRegKey, "Path", (object) null);
+      string openVpnPath = (string) Registry.GetValue(this.openVpnRegKey, "Path", null);
       // When the "Path" value is missing nothing is started, and the method returns false after
       // logging success.
-      if (str != null)
+      if (openVpnPath != null)
       {
-        string fileName = str + "insttap.exe";
+        string fileName = openVpnPath + "insttap.exe";
         process.StartInfo.FileName = fileName;
         process.StartInfo.Arguments = "add";
         process.StartInfo.CreateNoWindow = true;
@@ -156,21 +156,21 @@ namespace JALVIVIK.VPN.TAP
           {
             process.WaitForExit();
             flag = process.ExitCode == 0;
-            this.log.InfoFormat("insttap exit code: {0}", (object) flag);
+            this.log.InfoFormat("insttap exit code: {0}", flag);
           }
           else
           {
-            this.log.Error((object) "Failed to start insttap");
+            this.log.Error("Failed to start insttap");
             return false;
           }
         }
         catch (Exception ex)
         {
-          this.log.ErrorFormat("Install failed: {0}", (object) ex.Message);
+          this.log.ErrorFormat("Install failed: {0}", ex.Message);
           return false;
         }
       }
-      this.log.Info((object) "Installing TAP adapter ok...");
+      this.log.Info("Installing TAP adapter ok...");
       return flag;
     }
 
@@ -183,17 +183,17 @@ namespace JALVIVIK.VPN.TAP
       bool flag = false;
       this.log.InfoFormat("Updating tap adapter...");
       using Process process = new Process();
-      string str = (string) Registry.GetValue(this.openVpnRegKey, "Path", (object) null);
-      if (str != null)
+      string openVpnPath = (string) Registry.GetValue(this.openVpnRegKey, "Path", null);
+      if (openVpnPath != null)
       {
-        process.StartInfo.FileName = str + this.ddinst;
-        process.StartInfo.Arguments = string.Format("update \"{0}\" tap0901", (object) (str + this.tapDriverInf));
+        process.StartInfo.FileName = openVpnPath + this.ddinst;
+        process.StartInfo.Arguments = string.Format("update \"{0}\" tap0901", openVpnPath + this.tapDriverInf);
         process.StartInfo.CreateNoWindow = true;
         process.StartInfo.UseShellExecute = true;
         if (Environment.OSVersion.Version.Major >= 6)
           process.StartInfo.Verb = "runas";
-        this.log.InfoFormat("ddinst path: {0}", (object) process.StartInfo.FileName);
-        this.log.InfoFormat("ddinst args: {0}", (object) process.StartInfo.Arguments);
+        this.log.InfoFormat("ddinst path: {0}", process.StartInfo.FileName);
+        this.log.InfoFormat("ddinst args: {0}", process.StartInfo.Arguments);
         try
         {
           flag = process.Start();
@@ -201,21 +201,21 @@ namespace JALVIVIK.VPN.TAP
           {
             process.WaitForExit();
             flag = process.ExitCode == 0;
-            this.log.InfoFormat("ddinst exit code: {0}", (object) flag);
+            this.log.InfoFormat("ddinst exit code: {0}", flag);
           }
           else
           {
-            this.log.Error((object) "Failed to start ddinst");
+            this.log.Error("Failed to start ddinst");
             return false;
           }
         }
         catch (Exception ex)
         {
-          this.log.ErrorFormat("Update failed: {0}", (object) ex.Message);
+          this.log.ErrorFormat("Update failed: {0}", ex.Message);
           return false;
         }
       }
-      this.log.Info((object) "Update ok...");
+      this.log.Info("Update ok...");
       return flag;
     }
 
@@ -227,22 +227,22 @@ namespace JALVIVIK.VPN.TAP
       // returns false before any tool is started.
       if (adapter.HardwareID == "")
       {
-        this.log.Info((object) "No hardware id found!");
+        this.log.Info("No hardware id found!");
         return false;
       }
       using Process process = new Process();
-      string str = (string) Registry.GetValue(this.openVpnRegKey, "Path", (object) null);
-      if (str != null)
+      string openVpnPath = (string) Registry.GetValue(this.openVpnRegKey, "Path", null);
+      if (openVpnPath != null)
       {
-        process.StartInfo.FileName = str + this.ddinst;
+        process.StartInfo.FileName = openVpnPath + this.ddinst;
         // The "@" prefix passes the exact PnP device id rather than a hardware-id pattern.
-        process.StartInfo.Arguments = string.Format("/remove @{0}", (object) adapter.HardwareID);
+        process.StartInfo.Arguments = string.Format("/remove @{0}", adapter.HardwareID);
         process.StartInfo.CreateNoWindow = true;
         process.StartInfo.UseShellExecute = true;
         if (Environment.OSVersion.Version.Major >= 6)
           process.StartInfo.Verb = "runas";
-        this.log.InfoFormat("ddinst path: {0}", (object) process.StartInfo.FileName);
-        this.log.InfoFormat("ddinst args: {0}", (object) process.StartInfo.Arguments);
+        this.log.InfoFormat("ddinst path: {0}", process.StartInfo.FileName);
+        this.log.InfoFormat("ddinst args: {0}", process.StartInfo.Arguments);
         try
         {
           flag = process.Start();
@@ -250,21 +250,21 @@ namespace JALVIVIK.VPN.TAP
           {
             process.WaitForExit();
             flag = process.ExitCode == 0;
-            this.log.InfoFormat("ddinst exit code: {0}", (object) flag);
+            this.log.InfoFormat("ddinst exit code: {0}", flag);
           }
           else
           {
-            this.log.Error((object) "Failed to start ddinst");
+            this.log.Error("Failed to start ddinst");
             return false;
           }
         }
         catch (Exception ex)
         {
-          this.log.ErrorFormat("Remove failed: {0}", (object) ex.Message);
+          this.log.ErrorFormat("Remove failed: {0}", ex.Message);
           return false;
         }
       }
-      this.log.Info((object) "Remove TAP adapter ok...");
+      this.log.Info("Remove TAP adapter ok...");
       return flag;
     }
 
@@ -281,27 +281,27 @@ namespace JALVIVIK.VPN.TAP
     /// </summary>
     public bool EnableTapAdapterByWMI(TapAdapter adapter)
     {
-      this.log.InfoFormat("Enabling TAP adapter {0} using wmi...", (object) adapter.NetConnectionID);
-      if (adapter.ManagementObject == null || Convert.ToUInt32(adapter.ManagementObject.InvokeMethod("enable", (object[]) null)) != 0U)
+      this.log.InfoFormat("Enabling TAP adapter {0} using wmi...", adapter.NetConnectionID);
+      if (adapter.ManagementObject == null || Convert.ToUInt32(adapter.ManagementObject.InvokeMethod("enable", null)) != 0U)
       {
-        this.log.Info((object) "Enabling TAP adapter failed...");
+        this.log.Info("Enabling TAP adapter failed...");
         return false;
       }
-      this.log.Info((object) "Enabling TAP adapter ok...");
+      this.log.Info("Enabling TAP adapter ok...");
       return true;
     }
 
     public bool EnableTapAdapterByNetsh(TapAdapter adapter)
     {
       bool flag = false;
-      this.log.InfoFormat("Enabling TAP adapter {0} using netsh...", (object) adapter.NetConnectionID);
+      this.log.InfoFormat("Enabling TAP adapter {0} using netsh...", adapter.NetConnectionID);
       string arguments = "interface set interface \"" + TapFactory.StripQuotes(adapter.NetConnectionID) + "\" enable";
       ProcessStartInfo startInfo = new ProcessStartInfo("netsh", arguments);
       using Process process = new Process();
       process.StartInfo = startInfo;
       if (Environment.OSVersion.Version.Major >= 6)
         process.StartInfo.Verb = "runas";
-      this.log.InfoFormat("netsh cmd: {0}", (object) arguments);
+      this.log.InfoFormat("netsh cmd: {0}", arguments);
       try
       {
         flag = process.Start();
@@ -309,7 +309,7 @@ namespace JALVIVIK.VPN.TAP
         {
           process.WaitForExit();
           flag = process.ExitCode == 0;
-          this.log.InfoFormat("netsh exit code: {0}", (object) flag);
+          this.log.InfoFormat("netsh exit code: {0}", flag);
         }
         else
         {
@@ -319,10 +319,10 @@ namespace JALVIVIK.VPN.TAP
       }
       catch (Exception ex)
       {
-        this.log.ErrorFormat("Enable failed: {0}", (object) ex.Message);
+        this.log.ErrorFormat("Enable failed: {0}", ex.Message);
         return false;
       }
-      this.log.Info((object) "Enabling TAP adapter ok...");
+      this.log.Info("Enabling TAP adapter ok...");
       return flag;
     }
 

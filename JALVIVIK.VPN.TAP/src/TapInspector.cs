@@ -32,7 +32,7 @@ namespace JALVIVIK.VPN.TAP
 
     public bool UpdateAdapterWithWMI()
     {
-      this.log.Info((object) "Updating adapter list with WMI ...");
+      this.log.Info("Updating adapter list with WMI ...");
       this.currentAdapter.Clear();
       try
       {
@@ -40,7 +40,7 @@ namespace JALVIVIK.VPN.TAP
         // The LIKE filter is broad; the Contains check below keeps only "TAP-Win" adapters.
         foreach (ManagementObject managementObject in new ManagementObjectSearcher(scope, new ObjectQuery("SELECT * FROM Win32_NetworkAdapter WHERE Description LIKE '%TAP-%'")).Get())
         {
-          this.log.InfoFormat("Found adapter: {0}", (object) managementObject["Description"].ToString());
+          this.log.InfoFormat("Found adapter: {0}", managementObject["Description"].ToString());
           if (managementObject["Description"].ToString().Contains("TAP-Win"))
           {
             string netEnum = managementObject["PNPDeviceID"].ToString();
@@ -59,14 +59,14 @@ namespace JALVIVIK.VPN.TAP
             tapAdapter.NetConnectionStatus = Convert.ToInt32(managementObject["NetConnectionStatus"].ToString());
             tapAdapter.ManagementObject = managementObject;
             tapAdapter.HardwareID = netEnum;
-            this.log.InfoFormat("Adding adapter: {0} to list.", (object) tapAdapter.NetConnectionID);
+            this.log.InfoFormat("Adding adapter: {0} to list.", tapAdapter.NetConnectionID);
             this.currentAdapter.Add(tapAdapter);
           }
         }
       }
       catch (Exception ex)
       {
-        this.log.Error((object) ("Error while getting adapter infos with WMI: " + ex.Message));
+        this.log.Error("Error while getting adapter infos with WMI: " + ex.Message);
         return false;
       }
       return true;
@@ -74,32 +74,32 @@ namespace JALVIVIK.VPN.TAP
 
     public bool UpdateAdapterWithNet()
     {
-      this.log.Info((object) "Updating adapter list with .net ...");
+      this.log.Info("Updating adapter list with .net ...");
       this.currentAdapter.Clear();
       try
       {
-        foreach (NetworkInterface allNetworkInterface in NetworkInterface.GetAllNetworkInterfaces())
+        foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
         {
-          if (allNetworkInterface.Description.Contains("TAP-Win"))
+          if (networkInterface.Description.Contains("TAP-Win"))
           {
             TapAdapter tapAdapter = new TapAdapter();
-            tapAdapter.NetworkInterface = (NetworkInterface) null;
+            tapAdapter.NetworkInterface = null;
             tapAdapter.Version = "";
             tapAdapter.Name = "";
-            tapAdapter.Description = allNetworkInterface.Description;
-            tapAdapter.NetConnectionID = allNetworkInterface.Name;
+            tapAdapter.Description = networkInterface.Description;
+            tapAdapter.NetConnectionID = networkInterface.Name;
             // Fixed at 7 because .NET gives no WMI status; any non-zero value counts as active.
             tapAdapter.NetConnectionStatus = 7;
-            tapAdapter.ManagementObject = (ManagementObject) null;
+            tapAdapter.ManagementObject = null;
             tapAdapter.HardwareID = "";
-            this.log.InfoFormat("Adding adapter: {0} to list.", (object) tapAdapter.NetConnectionID);
+            this.log.InfoFormat("Adding adapter: {0} to list.", tapAdapter.NetConnectionID);
             this.currentAdapter.Add(tapAdapter);
           }
         }
       }
       catch (Exception ex)
       {
-        this.log.Error((object) ("Error while getting adapter infos with .net: " + ex.Message));
+        this.log.Error("Error while getting adapter infos with .net: " + ex.Message);
         return false;
       }
       return true;
@@ -107,12 +107,12 @@ namespace JALVIVIK.VPN.TAP
 
     protected NetworkInterface GetNetworkInterface(string name)
     {
-      foreach (NetworkInterface allNetworkInterface in NetworkInterface.GetAllNetworkInterfaces())
+      foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
       {
-        if (allNetworkInterface.Name == name)
-          return allNetworkInterface;
+        if (networkInterface.Name == name)
+          return networkInterface;
       }
-      return (NetworkInterface) null;
+      return null;
     }
 
     /// <summary>
@@ -124,8 +124,8 @@ namespace JALVIVIK.VPN.TAP
       version = "";
       try
       {
-        string str = (string) Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Enum\\" + netEnum, "Driver", (object) "");
-        version = (string) Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\" + str, "DriverVersion", (object) "");
+        string driver = (string) Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Enum\\" + netEnum, "Driver", "");
+        version = (string) Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\" + driver, "DriverVersion", "");
       }
       catch (Exception)
       {
@@ -139,22 +139,21 @@ namespace JALVIVIK.VPN.TAP
       // Only status 0 counts as inactive.
       if (adapter.NetConnectionStatus == 0)
         return false;
-      bool flag = true;
-      return flag;
+      return true;
     }
 
     public bool CheckTapVersion(string tapVersion, string minTapVersion)
     {
       if (tapVersion == "")
       {
-        this.log.Info((object) "Can't find tap version... ok");
+        this.log.Info("Can't find tap version... ok");
         return true;
       }
       // A version string that can't be parsed throws here.
-      int num = new Version(tapVersion).CompareTo((object) new Version(minTapVersion));
-      if (num > 0)
+      int comparison = new Version(tapVersion).CompareTo(new Version(minTapVersion));
+      if (comparison > 0)
         return true;
-      if (num < 0)
+      if (comparison < 0)
         return false;
       return true;
     }

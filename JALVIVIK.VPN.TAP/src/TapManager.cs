@@ -46,7 +46,7 @@ namespace JALVIVIK.VPN.TAP
       this.inspector.UpdateAdapter();
       foreach (TapAdapter adapter in this.inspector.Adapter)
       {
-        if (!((IEnumerable<string>) this.excludedTapNames).Any<string>(new Func<string, bool>(adapter.NetConnectionID.ToLower().Contains)))
+        if (!this.excludedTapNames.Any(adapter.NetConnectionID.ToLower().Contains))
           this.factory.Remove(adapter);
       }
     }
@@ -57,7 +57,7 @@ namespace JALVIVIK.VPN.TAP
     /// </summary>
     public TapRepairStatus CheckAndRepair()
     {
-      this.log.Info((object) "Check and repair tap adapter...");
+      this.log.Info("Check and repair tap adapter...");
       while (true)
       {
         this.inspector.UpdateAdapter();
@@ -114,60 +114,60 @@ namespace JALVIVIK.VPN.TAP
     /// </summary>
     private TapStatus GetTapStatus(TapInspector inspector, out TapAdapter adapter)
     {
-      this.log.Info((object) "Check tap adapter...");
-      bool flag1 = false;
-      bool flag2 = false;
-      adapter = (TapAdapter) null;
+      this.log.Info("Check tap adapter...");
+      bool validAdapterFound = false;
+      bool validVersionFound = false;
+      adapter = null;
       if (inspector.Adapter == null || inspector.Adapter.Count == 0)
       {
-        this.log.Info((object) "No adapter found!");
+        this.log.Info("No adapter found!");
         return TapStatus.NO_TAP_FOUND;
       }
-      foreach (TapAdapter adapter1 in inspector.Adapter)
+      foreach (TapAdapter candidate in inspector.Adapter)
       {
-        if (!((IEnumerable<string>) this.excludedTapNames).Any<string>(new Func<string, bool>(adapter1.NetConnectionID.ToLower().Contains)))
+        if (!this.excludedTapNames.Any(candidate.NetConnectionID.ToLower().Contains))
         {
-          flag1 = true;
-          this.log.InfoFormat("Checking adapter {0} {1} for version!", (object) adapter1.NetConnectionID, (object) adapter1.Version);
-          if (inspector.CheckTapVersion(adapter1.Version, this.minTapVersion))
-            flag2 = true;
+          validAdapterFound = true;
+          this.log.InfoFormat("Checking adapter {0} {1} for version!", candidate.NetConnectionID, candidate.Version);
+          if (inspector.CheckTapVersion(candidate.Version, this.minTapVersion))
+            validVersionFound = true;
         }
       }
-      if (!flag1)
+      if (!validAdapterFound)
       {
         this.log.InfoFormat("No valid adapter found!");
         return TapStatus.NO_TAP_FOUND;
       }
-      if (!flag2)
+      if (!validVersionFound)
       {
         this.log.InfoFormat("No adapter found with correct version!");
         return TapStatus.TAP_VERSION_INVALID;
       }
       // Only the first non-excluded adapter with the current name decides; if its version is too
       // low the result is TAP_VERSION_INVALID, even when another adapter passes.
-      foreach (TapAdapter adapter1 in inspector.Adapter)
+      foreach (TapAdapter candidate in inspector.Adapter)
       {
-        bool flag3 = false;
-        if (!((IEnumerable<string>) this.excludedTapNames).Any<string>(new Func<string, bool>(adapter1.NetConnectionID.ToLower().Contains)))
+        bool nameFound = false;
+        if (!this.excludedTapNames.Any(candidate.NetConnectionID.ToLower().Contains))
         {
-          if (adapter1.NetConnectionID == TapSettings.CurrentTapName)
+          if (candidate.NetConnectionID == TapSettings.CurrentTapName)
           {
             this.log.InfoFormat("Found adapter with correct name!");
-            flag3 = true;
-            if (inspector.CheckTapVersion(adapter1.Version, this.minTapVersion))
+            nameFound = true;
+            if (inspector.CheckTapVersion(candidate.Version, this.minTapVersion))
             {
               this.log.InfoFormat("Found adapter with correct version!");
-              if (!inspector.IsAdapterActive(adapter1))
+              if (!inspector.IsAdapterActive(candidate))
               {
                 this.log.InfoFormat("Found adapter is inactive!");
                 return TapStatus.TAP_FOUND_BUT_INACTIVE;
               }
-              adapter = adapter1;
+              adapter = candidate;
               this.log.InfoFormat("Found adapter is ok!");
               return TapStatus.TAP_OK;
             }
           }
-          if (flag3)
+          if (nameFound)
           {
             this.log.InfoFormat("No valid version found!");
             return TapStatus.TAP_VERSION_INVALID;
@@ -184,34 +184,34 @@ namespace JALVIVIK.VPN.TAP
     /// </summary>
     private TapAdapter GetBestAdapter(TapInspector inspector)
     {
-      TapAdapter tapAdapter1 = (TapAdapter) null;
+      TapAdapter bestAdapter = null;
       if (inspector.Adapter == null || inspector.Adapter.Count == 0)
-        return tapAdapter1;
+        return bestAdapter;
       foreach (TapAdapter adapter in inspector.Adapter)
       {
-        bool flag = false;
-        if (!((IEnumerable<string>) this.excludedTapNames).Any<string>(new Func<string, bool>(adapter.NetConnectionID.ToLower().Contains)))
+        bool nameFound = false;
+        if (!this.excludedTapNames.Any(adapter.NetConnectionID.ToLower().Contains))
         {
           if (adapter.NetConnectionID == TapSettings.CurrentTapName)
           {
-            flag = true;
-            tapAdapter1 = adapter;
+            nameFound = true;
+            bestAdapter = adapter;
             if (inspector.CheckTapVersion(adapter.Version, this.minTapVersion))
             {
               inspector.CheckTapVersion(adapter.Version, this.minTapVersion);
-              return tapAdapter1;
+              return bestAdapter;
             }
           }
-          if (flag)
-            return tapAdapter1;
+          if (nameFound)
+            return bestAdapter;
         }
       }
       foreach (TapAdapter adapter in inspector.Adapter)
       {
-        if (!((IEnumerable<string>) this.excludedTapNames).Any<string>(new Func<string, bool>(adapter.NetConnectionID.ToLower().Contains)) && inspector.CheckTapVersion(adapter.Version, this.minTapVersion))
+        if (!this.excludedTapNames.Any(adapter.NetConnectionID.ToLower().Contains) && inspector.CheckTapVersion(adapter.Version, this.minTapVersion))
           return adapter;
       }
-      return (TapAdapter) null;
+      return null;
     }
   }
 }

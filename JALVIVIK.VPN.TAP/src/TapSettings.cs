@@ -11,17 +11,17 @@ namespace JALVIVIK.VPN.TAP
     /// On a 64-bit process this starts at the Wow6432Node key, and each getter resets it through
     /// InitRegKey.
     /// </summary>
-    private static string awcpRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\AWCP\\Client";
+    private static string awcpRegKey = TapSettings.AWCP_REG_KEY_WOW64;
     private const string AWCP_REG_KEY_32 = "HKEY_LOCAL_MACHINE\\SOFTWARE\\AWCP\\Client";
     private const string AWCP_REG_KEY_WOW64 = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\AWCP\\Client";
 
     public static void InitRegKey()
     {
       if (IntPtr.Size == 8)
-        TapSettings.awcpRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\AWCP\\Client";
+        TapSettings.awcpRegKey = TapSettings.AWCP_REG_KEY_WOW64;
       else
-        TapSettings.awcpRegKey = "HKEY_LOCAL_MACHINE\\SOFTWARE\\AWCP\\Client";
-      TapSettings.log.Info((object) ("AWCP REG key is: " + TapSettings.awcpRegKey));
+        TapSettings.awcpRegKey = TapSettings.AWCP_REG_KEY_32;
+      TapSettings.log.Info("AWCP REG key is: " + TapSettings.awcpRegKey);
     }
 
     /// <summary>
@@ -34,14 +34,14 @@ namespace JALVIVIK.VPN.TAP
         try
         {
           TapSettings.InitRegKey();
-          object obj = Registry.GetValue(TapSettings.awcpRegKey, "CurrentTapName", (object) "VPN Network");
+          object obj = Registry.GetValue(TapSettings.awcpRegKey, "CurrentTapName", "VPN Network");
           if (obj != null)
             return obj.ToString();
           return "VPN Network";
         }
         catch (Exception ex)
         {
-          TapSettings.log.Error((object) ("Can't get current tap name from registry " + ex.Message));
+          TapSettings.log.Error("Can't get current tap name from registry " + ex.Message);
           return "VPN Network";
         }
       }
@@ -50,11 +50,11 @@ namespace JALVIVIK.VPN.TAP
         try
         {
           TapSettings.InitRegKey();
-          Registry.SetValue(TapSettings.awcpRegKey, "CurrentTapName", (object) value);
+          Registry.SetValue(TapSettings.awcpRegKey, "CurrentTapName", value);
         }
         catch (Exception ex)
         {
-          TapSettings.log.Error((object) ("Can't write current tap name to registry: " + ex.Message));
+          TapSettings.log.Error("Can't write current tap name to registry: " + ex.Message);
         }
       }
     }
@@ -66,19 +66,19 @@ namespace JALVIVIK.VPN.TAP
         try
         {
           TapSettings.InitRegKey();
-          TapSettings.log.Info((object) ("TapName " + TapSettings.awcpRegKey));
-          object obj = Registry.GetValue(TapSettings.awcpRegKey, "TapName", (object) "VPN Network");
+          TapSettings.log.Info("TapName " + TapSettings.awcpRegKey);
+          object obj = Registry.GetValue(TapSettings.awcpRegKey, "TapName", "VPN Network");
           if (obj != null)
           {
-            TapSettings.log.Info((object) ("o " + obj.ToString()));
+            TapSettings.log.Info("o " + obj.ToString());
             return obj.ToString();
           }
-          TapSettings.log.Info((object) "o null ");
+          TapSettings.log.Info("o null ");
           return "VPN Network";
         }
         catch (Exception ex)
         {
-          TapSettings.log.Error((object) ("Can't get tap name from registry: " + ex.Message));
+          TapSettings.log.Error("Can't get tap name from registry: " + ex.Message);
           return "VPN Network";
         }
       }
@@ -91,14 +91,14 @@ namespace JALVIVIK.VPN.TAP
         try
         {
           TapSettings.InitRegKey();
-          object obj = Registry.GetValue(TapSettings.awcpRegKey, "RequiredTapVersion", (object) "9.0.0.21");
+          object obj = Registry.GetValue(TapSettings.awcpRegKey, "RequiredTapVersion", "9.0.0.21");
           if (obj != null)
             return obj.ToString();
           return "9.0.0.21";
         }
         catch (Exception ex)
         {
-          TapSettings.log.Error((object) ("Can't get required tap version from registry: " + ex.Message));
+          TapSettings.log.Error("Can't get required tap version from registry: " + ex.Message);
           return "9.0.0.21";
         }
       }
