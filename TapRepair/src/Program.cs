@@ -8,7 +8,7 @@ namespace JALVIVIK.VPNClient
             log4net.Config.XmlConfigurator.Configure();
             System.Console.Out.WriteLine("Updating network adapter. Please do not close this application!");
             System.Console.Out.WriteLine("Please wait...");
-            TapManager ltap=new TapManager();
+            TapManager tapManager=new TapManager();
             // The wait notices and the TapManager are created before this check, so they still
             // appear and run when only usage help is printed.
             if (args.Length == 0)
@@ -27,21 +27,21 @@ namespace JALVIVIK.VPNClient
             // no later test can match the same value.
             if (args[0] == "-cleanup")
             {
-                ltap.CleanUp();
+                tapManager.CleanUp();
             }
             if (args[0] == "-cleanupall")
             {
-                ltap.CleanUpAll();
+                tapManager.CleanUpAll();
                 return;
             }
             if (args[0] == "-repair")
             {
-                ltap.CheckAndRepair();
+                tapManager.CheckAndRepair();
                 return;
             }
             if (args[0] == "-check")
             {
-                ltap.Check();
+                tapManager.Check();
                 return;
             }
         }
