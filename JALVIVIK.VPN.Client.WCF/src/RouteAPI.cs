@@ -59,13 +59,13 @@ namespace JALVIVIK.VPN.Client.WCF
         {
             public UInt32 Size;
             [MarshalAsAttribute(UnmanagedType.ByValArray, SizeConst = 1)]
-            public PMIB_IPFORWARDROW[] Table;
+            public MIB_IPFORWARDROW[] Table;
         }
 
 
 
         [ComVisibleAttribute(false)]
-        internal struct PMIB_IPFORWARDROW
+        internal struct MIB_IPFORWARDROW
         {
             internal UInt32 dwForwardDest;
             internal UInt32 dwForwardMask;
@@ -96,25 +96,25 @@ namespace JALVIVIK.VPN.Client.WCF
 
                 System.Net.IPAddress.Parse(routeEntry.DestinationIP.ToString());
 
-                PMIB_IPFORWARDROW destRow2222 = new PMIB_IPFORWARDROW();
+                MIB_IPFORWARDROW row = new MIB_IPFORWARDROW();
 
-                destRow2222.dwForwardDest = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.DestinationIP.ToString()).GetAddressBytes(), 0);
-                destRow2222.dwForwardMask = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.SubnetMask.ToString()).GetAddressBytes(), 0);
-                destRow2222.dwForwardNextHop = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.GatewayIP.ToString()).GetAddressBytes(), 0);
-                destRow2222.dwForwardMetric1 = 99;
-                destRow2222.dwForwardType = Convert.ToUInt32(3);
-                destRow2222.dwForwardProto = Convert.ToUInt32(3);
-                destRow2222.dwForwardAge = 0;
+                row.dwForwardDest = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.DestinationIP.ToString()).GetAddressBytes(), 0);
+                row.dwForwardMask = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.SubnetMask.ToString()).GetAddressBytes(), 0);
+                row.dwForwardNextHop = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.GatewayIP.ToString()).GetAddressBytes(), 0);
+                row.dwForwardMetric1 = 99;
+                row.dwForwardType = 3;
+                row.dwForwardProto = 3;
+                row.dwForwardAge = 0;
 
-                destRow2222.dwForwardIfIndex = Convert.ToUInt32(routeEntry.InterfaceIndex);
+                row.dwForwardIfIndex = Convert.ToUInt32(routeEntry.InterfaceIndex);
 
                 log.Info(string.Format("Route is: {0} {1} {2} {3}", routeEntry.DestinationIP, routeEntry.SubnetMask, routeEntry.GatewayIP, routeEntry.InterfaceIndex));
 
-                IntPtr pRoute = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PMIB_IPFORWARDROW)));
+                IntPtr pRoute = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MIB_IPFORWARDROW)));
 
                 try
                 {
-                    Marshal.StructureToPtr(destRow2222, pRoute, false);
+                    Marshal.StructureToPtr(row, pRoute, false);
                     flag = NativeMethods.CreateIpForwardEntry(pRoute);
                 }
                 catch (Exception err)
@@ -149,30 +149,30 @@ namespace JALVIVIK.VPN.Client.WCF
 
                 System.Net.IPAddress.Parse(routeEntry.DestinationIP.ToString());
 
-                PMIB_IPFORWARDROW destRow2222 = new PMIB_IPFORWARDROW();
+                MIB_IPFORWARDROW row = new MIB_IPFORWARDROW();
 
-                destRow2222.dwForwardDest = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.DestinationIP.ToString()).GetAddressBytes(), 0);
-                destRow2222.dwForwardMask = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.SubnetMask.ToString()).GetAddressBytes(), 0);
-                destRow2222.dwForwardNextHop = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.GatewayIP.ToString()).GetAddressBytes(), 0);
-                destRow2222.dwForwardMetric1 = 99;
-                destRow2222.dwForwardType = Convert.ToUInt32(3);
-                destRow2222.dwForwardProto = Convert.ToUInt32(3);
-                destRow2222.dwForwardAge = 0;
+                row.dwForwardDest = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.DestinationIP.ToString()).GetAddressBytes(), 0);
+                row.dwForwardMask = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.SubnetMask.ToString()).GetAddressBytes(), 0);
+                row.dwForwardNextHop = BitConverter.ToUInt32(System.Net.IPAddress.Parse(routeEntry.GatewayIP.ToString()).GetAddressBytes(), 0);
+                row.dwForwardMetric1 = 99;
+                row.dwForwardType = 3;
+                row.dwForwardProto = 3;
+                row.dwForwardAge = 0;
 
-                destRow2222.dwForwardIfIndex = Convert.ToUInt32(routeEntry.InterfaceIndex);
+                row.dwForwardIfIndex = Convert.ToUInt32(routeEntry.InterfaceIndex);
 
                 log.Info(string.Format("Route is: {0} {1} {2} {3}", routeEntry.DestinationIP, routeEntry.SubnetMask, routeEntry.GatewayIP, routeEntry.InterfaceIndex));
 
-                IntPtr pRoute = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(PMIB_IPFORWARDROW)));
+                IntPtr pRoute = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(MIB_IPFORWARDROW)));
 
                 try
                 {
-                    Marshal.StructureToPtr(destRow2222, pRoute, false);
+                    Marshal.StructureToPtr(row, pRoute, false);
                     flag = NativeMethods.DeleteIpForwardEntry(pRoute);
                 }
-                catch (Exception erro)
+                catch (Exception err)
                 {
-                    log.Error("Failed to create Create Ip Forward Entry: " + erro.Message);
+                    log.Error("Failed to create Create Ip Forward Entry: " + err.Message);
                 }
                 finally
                 {
