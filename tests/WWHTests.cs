@@ -260,7 +260,7 @@ while True:
         [InlineData("[{\"action\":\"param\",\"key\":\"sdel\",\"values\":[\"30\"],\"val1\":\"[1]\"},{\"values\":[[1]]},{}]", 1)]
         public void ResponseParser_KeepsTheEntriesParsedBeforeAFault(string response, int count)
         {
-            var entries = new WWHResponseParser().ParseReponse(response);
+            var entries = new WWHResponseParser().ParseResponse(response);
 
             Assert.Equal(count, entries.Count);
             Assert.All(entries, e => Assert.Equal(("param", "sdel", "30", "[1]"), (e.Action, e.Key, e.Values[0], e.Parameter)));

@@ -238,7 +238,7 @@ namespace JALVIVIK.VPN.Client
 
         private VpnSessionContext context = null;
         private OpenVPNConnection vpnConnection = null;
-        private AutoResetEvent evtWwhThreadThreadStop = new AutoResetEvent(false);
+        private AutoResetEvent evtWwhThreadStop = new AutoResetEvent(false);
         private ILog log = LogManager.GetLogger(typeof(VPNEngine));
     }
 }

@@ -20,12 +20,9 @@ namespace JALVIVIK.WWH.Client
         public static bool ValidateRemoteCertificate(Object sender, X509Certificate certificate, X509Chain chain,
                                               System.Net.Security.SslPolicyErrors policyErrors)
         {
-            X509Certificate2 velretro_st_ca_chain = new X509Certificate2();
-            velretro_st_ca_chain = new X509Certificate2(Resources.velretro_st_ca_chain);
-            X509Certificate2 awcp_root_ca = new X509Certificate2();
-            awcp_root_ca = new X509Certificate2(Resources.awcp_root_ca);
-            X509Certificate2 awcp_sub_ca2 = new X509Certificate2();
-            awcp_sub_ca2 = new X509Certificate2(Resources.awcp_sub_ca2);
+            X509Certificate2 velretro_st_ca_chain = new X509Certificate2(Resources.velretro_st_ca_chain);
+            X509Certificate2 awcp_root_ca = new X509Certificate2(Resources.awcp_root_ca);
+            X509Certificate2 awcp_sub_ca2 = new X509Certificate2(Resources.awcp_sub_ca2);
 
             X509Certificate2 serverCert = new X509Certificate2(certificate);
             // A new chain over the certificates the server sent, as the given one may not build.

@@ -108,7 +108,7 @@ namespace JALVIVIK.WWH.Client
         /// <summary>
         /// Event to stop heartbeat thread
         /// </summary>
-        private AutoResetEvent evtWwhThreadThreadStop = new AutoResetEvent(false);
+        private AutoResetEvent evtWwhThreadStop = new AutoResetEvent(false);
         /// <summary>
         /// Last client command
         /// </summary>
@@ -161,7 +161,7 @@ namespace JALVIVIK.WWH.Client
                 // Each call creates a new loop thread. The status field is not reset here, so the
                 // loop resumes from whatever status was last recorded. A stop signal that the last
                 // loop never waited for is cleared, so the new loop does not end at its first wait.
-                evtWwhThreadThreadStop.Reset();
+                evtWwhThreadStop.Reset();
                 wwhThread = new Thread(HeartbeatLoop);
                 wwhThread.Start();
             }
@@ -189,7 +189,7 @@ namespace JALVIVIK.WWH.Client
                 currentCmd = null;
             }
             // If the heartbeat was never started there is nothing to stop, and true is returned.
-            if (wwhThread != null && evtWwhThreadThreadStop != null)
+            if (wwhThread != null && evtWwhThreadStop != null)
             {
                         try
                 {
@@ -197,7 +197,7 @@ namespace JALVIVIK.WWH.Client
                     if (force)
                     {
                         engineActive = false;
-                        evtWwhThreadThreadStop.Set();
+                        evtWwhThreadStop.Set();
                         // A forced stop waits at most two seconds for the loop to exit.
                         if (!wwhThread.Join(2000)) // give thread a chance to clean up
                             wwhThread.Abort();
@@ -207,7 +207,7 @@ namespace JALVIVIK.WWH.Client
                     else
                     {
                         engineActive = false;
-                        evtWwhThreadThreadStop.Set();
+                        evtWwhThreadStop.Set();
                         // A normal stop blocks until the loop thread has exited, which may be
                         // after the command it is running completes.
                         wwhThread.Join(); // wait for thread death to clean up things
@@ -257,7 +257,7 @@ namespace JALVIVIK.WWH.Client
                                     // something went wrong, login at next server
                                     context.NextServer();
                                     // wait for n seconds - nothing to do if heartbeat archieved shortly
-                                    if (evtWwhThreadThreadStop.WaitOne(new TimeSpan(0, 0, WAIT_TILL_NEXT_SERVER), false)==true)
+                                    if (evtWwhThreadStop.WaitOne(new TimeSpan(0, 0, WAIT_TILL_NEXT_SERVER), false)==true)
                                         return;
                                 }
                             }
@@ -271,7 +271,7 @@ namespace JALVIVIK.WWH.Client
                                     // action. When one response mixes entry kinds, the last
                                     // matching entry decides which acknowledgement is sent. Delay
                                     // values are applied to the context either way.
-                                    foreach (var response in parser.ParseReponse(lastCmd.ServerResponse))
+                                    foreach (var response in parser.ParseResponse(lastCmd.ServerResponse))
                                     {
                                         switch (response.Action)
                                         {
@@ -301,22 +301,19 @@ namespace JALVIVIK.WWH.Client
                                                 break;
                                             case "status":
                                                 {
-                                                    var cbr = processStatusCalls(response);
-                                                    list.Add(cbr);
+                                                    list.Add(processStatusCalls(response));
                                                     action = WWHRequestAction.CallFunction;
                                                 }
                                                 break;
                                             case "set":
                                                 {
-                                                    var cbr = processSetCalls(response);
-                                                    list.Add(cbr);
+                                                    list.Add(processSetCalls(response));
                                                     action = WWHRequestAction.CallFunction;
                                                 }
                                                 break;
                                             case "call":
                                                 {
-                                                    var cbr = processSetCalls(response);
-                                                    list.Add(cbr);
+                                                    list.Add(processSetCalls(response));
                                                     action = WWHRequestAction.CallFunction;
                                                 }
                                                 break;
@@ -330,7 +327,7 @@ namespace JALVIVIK.WWH.Client
                                 case WWHRequestAction.NothingToDo:
                                     {
                                         // wait for n seconds - nothing to do if heartbeat archieved shortly
-                                        if (context.HeartbeatDelay.ClientDelay > 0 && evtWwhThreadThreadStop.WaitOne(new TimeSpan(0, 0, context.HeartbeatDelay.ClientDelay / 1000), false) ==true)
+                                        if (context.HeartbeatDelay.ClientDelay > 0 && evtWwhThreadStop.WaitOne(new TimeSpan(0, 0, context.HeartbeatDelay.ClientDelay / 1000), false) ==true)
                                             return;
 
                                         // send hertbeat command
@@ -419,7 +416,7 @@ namespace JALVIVIK.WWH.Client
 
             // get error code
             if(cmdFailed)
-                this.currentError = (this.currentCmd).Error;
+                this.currentError = this.currentCmd.Error;
             else
                 this.currentError = WWHERROR.OK;
         }

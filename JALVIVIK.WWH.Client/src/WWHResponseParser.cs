@@ -16,7 +16,7 @@ namespace JALVIVIK.WWH.Client
         /// Never returns null. Empty or unparsable input gives an empty list, and a failure partway
         /// keeps the entries already parsed.
         /// </summary>
-        public List<WWHServerResponse> ParseReponse(string response)
+        public List<WWHServerResponse> ParseResponse(string response)
         {
             List<WWHServerResponse> responseList = new List<WWHServerResponse>();
 
