@@ -155,7 +155,7 @@ namespace JALVIVIK.Tests
         }
 
         /// <summary>
-        /// Saving another language on the settings page stores it and raises LanugageChangedEvent,
+        /// Saving another language on the settings page stores it and raises LanguageChangedEvent,
         /// on which Program builds the window again.
         /// </summary>
         [Fact]
@@ -168,7 +168,7 @@ namespace JALVIVIK.Tests
             try
             {
                 bool raised = false;
-                dialog.LanugageChangedEvent += (s, e) => raised = true;
+                dialog.LanguageChangedEvent += (s, e) => raised = true;
                 dialog.Show();
                 Application.DoEvents();
 

@@ -11,9 +11,9 @@ namespace JALVIVIK.VPNClient
     {
         private const string userRoot = "HKEY_CURRENT_USER\\Software";
         private const string localMachineRoot = "HKEY_LOCAL_MACHINE\\Software";
-        private const string subkey1 = "velretro";
-        private const string subkey2 = "OpenVPNSettings";
-        private const string subkey3 = "ServiceSettings";
+        private const string vendorSubkey = "velretro";
+        private const string settingsSubkey = "OpenVPNSettings";
+        private const string serviceSubkey = "ServiceSettings";
 
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace JALVIVIK.VPNClient
         /// </summary>
         static public string GetUserKeyName()
         {
-            return userRoot + "\\" + subkey1 + "\\" + subkey2;
+            return userRoot + "\\" + vendorSubkey + "\\" + settingsSubkey;
         }
 
         static private string GetMachineSoftwareRoot()
@@ -38,17 +38,17 @@ namespace JALVIVIK.VPNClient
 
         static public string GetLocalMachineKeyName()
         {
-            return GetMachineSoftwareRoot() + "\\" + subkey1 + "\\" + subkey2;
+            return GetMachineSoftwareRoot() + "\\" + vendorSubkey + "\\" + settingsSubkey;
         }
 
         static public string GetLocalMachineServiceKeyName()
         {
-            return GetMachineSoftwareRoot() + "\\" + subkey1 + "\\" + subkey2 + "\\" + subkey3;
+            return GetMachineSoftwareRoot() + "\\" + vendorSubkey + "\\" + settingsSubkey + "\\" + serviceSubkey;
         }
 
         static public string GetOpenVPNInstallSettingsPath()
         {
-            return GetMachineSoftwareRoot() + "\\" + subkey1 + "\\" + "OpenVPN";
+            return GetMachineSoftwareRoot() + "\\" + vendorSubkey + "\\" + "OpenVPN";
         }
     }
 }

@@ -158,9 +158,9 @@ namespace JALVIVIK.VPNClient
 
             uint lRet;
 
-            StringBuilder mszReaders = new StringBuilder(1024);
-            StringBuilder str = new StringBuilder(1024);
-            StringBuilder cspName = null;
+            StringBuilder cardName = new StringBuilder(1024);
+            StringBuilder provider = new StringBuilder(1024);
+            StringBuilder containerName = null;
             List<string> readers = new List<string>();
             List<WinSCard.SCConfig> goodReader = new List<WinSCard.SCConfig>();
             char nullChar = '\0'; int nPos = -1;
@@ -251,16 +251,16 @@ namespace JALVIVIK.VPNClient
                                 // Look up the CSP name
                                 nRetCount = 1024;
 
-                                lRet = WinSCard.SCardListCards(hContext, scStateInfo.vbATR, null, 0, mszReaders, ref nRetCount);
+                                lRet = WinSCard.SCardListCards(hContext, scStateInfo.vbATR, null, 0, cardName, ref nRetCount);
                                 if (lRet == SCARD_S_SUCCESS)
                                 {
-                                    if (mszReaders != null)
+                                    if (cardName != null)
                                     {
-                                        string s = mszReaders.ToString();
+                                        string s = cardName.ToString();
                                         nRetCount = 1024;
-                                        lRet = (uint)WinCrypt.SCardGetCardTypeProviderName(hContext, s, SCARD_PROVIDER_CSP, str, ref nRetCount);
+                                        lRet = WinCrypt.SCardGetCardTypeProviderName(hContext, s, SCARD_PROVIDER_CSP, provider, ref nRetCount);
                                         if (lRet == SCARD_S_SUCCESS)
-                                            scConfig.sCSPName = str.ToString();
+                                            scConfig.sCSPName = provider.ToString();
                                         else
                                             iLog.ErrorFormat("SCardGetCardTypeProviderName failed ({0:X}).", lRet);
                                     }
@@ -350,22 +350,22 @@ namespace JALVIVIK.VPNClient
                 // gets twice that count, so the name fits with room to spare.
                 WinCrypt.CryptGetProvParam(hCryptProv, PROV_PARAM, null, ref dwcbName, dwEnumContainerFlags);
 
-                cspName = new StringBuilder(2 * (int)dwcbName);
-                WinCrypt.CryptGetProvParam(hCryptProv, PROV_PARAM, cspName, ref dwcbName, dwEnumContainerFlags);
+                containerName = new StringBuilder(2 * (int)dwcbName);
+                WinCrypt.CryptGetProvParam(hCryptProv, PROV_PARAM, containerName, ref dwcbName, dwEnumContainerFlags);
                 // Later calls go on with the enumeration. The loop condition fetches the next
-                // container name into cspName after each pass.
+                // container name into containerName after each pass.
                 dwEnumContainerFlags = CRYPT_NEXT;
 
                 do
                 {
-                    iLog.Debug("Param: " + cspName);
+                    iLog.Debug("Param: " + containerName);
                     // Once a certificate is accepted, the next container is never opened. The name
                     // fetched by the loop condition is simply dropped.
                     if (foundCertToUse)
                         break;
                     // The full container name is the reader prefix plus the enumerated container
                     // name.
-                    if (WinCrypt.CryptAcquireContext(ref hUserKey, adstestcontainer + cspName.ToString(), csp,
+                    if (WinCrypt.CryptAcquireContext(ref hUserKey, adstestcontainer + containerName.ToString(), csp,
                         PROV_RSA_FULL, dwContainerFlags))
                     {
                         // Next-gen cards keep the certificate under the key-exchange key. Other
@@ -502,8 +502,8 @@ namespace JALVIVIK.VPNClient
                     else iLog.ErrorFormat("CryptAcquireContext (2) failed.");
                     // Each call shrinks dwcbName to the name it returned, so the buffer's full
                     // size is given again for the next name.
-                    dwcbName = (uint)cspName.Capacity;
-                } while (WinCrypt.CryptGetProvParam(hCryptProv, PROV_PARAM, cspName, ref dwcbName, dwEnumContainerFlags));
+                    dwcbName = (uint)containerName.Capacity;
+                } while (WinCrypt.CryptGetProvParam(hCryptProv, PROV_PARAM, containerName, ref dwcbName, dwEnumContainerFlags));
 
                 if (hCryptProv != IntPtr.Zero)
                 {

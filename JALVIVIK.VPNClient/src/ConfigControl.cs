@@ -39,7 +39,7 @@ namespace JALVIVIK.VPNClient
     const string m_strOpenVPNProxySettingsSubKey = @"Software\velretro\OpenVPNSettings";
     const string m_strProxyPasswordValue = @"ProxyPassword";
     const string m_strProxyAuthValue = @"ProxyAuth";
-    const string m_strProxyProxyAuthMethod = @"ProxyAuthMethod";
+    const string m_strProxyAuthMethodValue = @"ProxyAuthMethod";
     /// <summary>
     /// The string is marshalled as UTF-16 because of CharSet.Unicode. ExactSpelling prevents any
     /// A/W name suffix lookup, and a return value of 0 is treated as success.
@@ -159,7 +159,7 @@ namespace JALVIVIK.VPNClient
         // ProxyAuthMethod "none". Any exception skips both steps and leaves the old flag in place.
         int nProxyAuth = (int)Microsoft.Win32.Registry.GetValue(m_strOpenVPNProxySettingsKey, m_strProxyAuthValue, "0");
         if (nProxyAuth != 0)
-          Microsoft.Win32.Registry.SetValue(m_strOpenVPNProxySettingsKey, m_strProxyProxyAuthMethod, "none");
+          Microsoft.Win32.Registry.SetValue(m_strOpenVPNProxySettingsKey, m_strProxyAuthMethodValue, "none");
         DeleteProxySettingsValue(m_strProxyAuthValue);
       }
       catch (Exception)

@@ -21,7 +21,7 @@ namespace JALVIVIK.VPNClient
     /// Raised by ResetLanguage; Program then closes this window and builds a new one in the
     /// language now stored.
     /// </summary>
-    public event EventHandler LanugageChangedEvent;
+    public event EventHandler LanguageChangedEvent;
 
     private System.ComponentModel.IContainer components = null;
     private System.Windows.Forms.TabControl tabControl;
@@ -71,8 +71,8 @@ namespace JALVIVIK.VPNClient
       GlobalContext.DlgX = this.Location.X;
       GlobalContext.DlgY = this.Location.Y;
       GlobalContext.CurrentTab = this.tabControl.SelectedIndex;
-      if (LanugageChangedEvent != null)
-        LanugageChangedEvent(this, EventArgs.Empty);
+      if (LanguageChangedEvent != null)
+        LanguageChangedEvent(this, EventArgs.Empty);
     }
 
     /// <summary>

@@ -71,11 +71,11 @@ namespace JALVIVIK.VPNClient
             {
                 return false;
             }
-            string cntStr = System.Configuration.ConfigurationManager.AppSettings["SoftCertDisabled"];
+            string setting = System.Configuration.ConfigurationManager.AppSettings["SoftCertDisabled"];
             try
             {
                 // Text that Convert.ToBoolean cannot parse is swallowed and counts as false.
-                disabled = Convert.ToBoolean(cntStr);
+                disabled = Convert.ToBoolean(setting);
             }
             catch (Exception)
             {

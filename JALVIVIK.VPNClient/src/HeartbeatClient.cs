@@ -365,8 +365,8 @@ namespace JALVIVIK.VPNClient
 				return null;
 			}
 			var ojContainer = (Newtonsoft.Json.Linq.JObject)array[0];
-			var l = (Newtonsoft.Json.Linq.JArray)ojContainer["get_win_vpn_client_server"];
-			foreach (var serverData in l)
+			var serverArray = (Newtonsoft.Json.Linq.JArray)ojContainer["get_win_vpn_client_server"];
+			foreach (var serverData in serverArray)
 			{
 				var item = (Newtonsoft.Json.Linq.JObject)serverData;
 				string host = "";
@@ -409,7 +409,7 @@ namespace JALVIVIK.VPNClient
 		public WWHERROR UpdateUserInfo(out UserInfoResponse response)
 		{
 			response = null;
-			var data = wwhClient.GetUserInfo(out response);
+			var error = wwhClient.GetUserInfo(out response);
 			if (response != null)
 			{
 				GlobalContext.CustomerName = response.Customer;
@@ -418,9 +418,9 @@ namespace JALVIVIK.VPNClient
 				GlobalContext.VmCount = response.VmCnt;
 			}else
 			{
-				return data;
+				return error;
 			}
-			return data;
+			return error;
 		}
 
 		public WWHERROR DeleteVm(int vmId)

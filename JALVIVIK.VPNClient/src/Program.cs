@@ -28,7 +28,7 @@ namespace JALVIVIK.VPNClient
             XmlConfigurator.Configure();
             ILog log = LogManager.GetLogger(typeof(Program));
 
-            bool bUseRegLang = false;
+            bool bStartMinimized = false;
 
             log.Info("");
             log.Info("*********************************************************************");
@@ -39,7 +39,7 @@ namespace JALVIVIK.VPNClient
             // The flag is passed to the dialog only when --start-minimized is on the command line.
             if (args.Contains(ARG_PREFIX + START_MINIMIZED))
             {
-                bUseRegLang = true;
+                bStartMinimized = true;
             }
 
             
@@ -65,8 +65,8 @@ namespace JALVIVIK.VPNClient
             OVProcessCleanup.KillByID();
             do
             {
-                // FakeLanguage() reads the language the user picked from the dropdown box; empty if it was never changed
-                string language = FakeLanguage();
+                // GetUserLanguage() reads the language the user picked from the dropdown box; empty if it was never changed
+                string language = GetUserLanguage();
                 log.Info("OS culture: " + Application.CurrentCulture.ToString());
                 log.Info("User selected culture: " + language);
                 // An empty value keeps the OS culture. CreateSpecificCulture throws on an unknown
@@ -79,11 +79,11 @@ namespace JALVIVIK.VPNClient
                     Thread.CurrentThread.CurrentUICulture = CultureInfo.CreateSpecificCulture(language);
                 }
 
-                dlgVPNClient = new DlgVPNClient(bUseRegLang);
+                dlgVPNClient = new DlgVPNClient(bStartMinimized);
 
                 // Reset before each run so that closing the window normally ends the loop.
                 doNotExit = false;
-                dlgVPNClient.LanugageChangedEvent += LanugageChangedEventHandler;
+                dlgVPNClient.LanguageChangedEvent += LanguageChangedEventHandler;
 
                 Application.Run(dlgVPNClient);
                 log.Info("Restarting dialog");
@@ -97,14 +97,14 @@ namespace JALVIVIK.VPNClient
         /// The flag is set before Close, because Close ends Application.Run and the loop tests the
         /// flag right after.
         /// </summary>
-        public static void LanugageChangedEventHandler(object sender, EventArgs e)
+        public static void LanguageChangedEventHandler(object sender, EventArgs e)
         {
             // doNotExit - defind as restart flag!
             doNotExit = true;
             dlgVPNClient.Close();
         }
 
-	    private static string FakeLanguage()
+	    private static string GetUserLanguage()
 	    {
 		    string lang = "";
 		    try
