@@ -134,7 +134,7 @@ namespace JALVIVIK.VPNClient
 					//Now the message should be valid so process it
 					switch (rpcMethod)
 					{
-						case "addroute":
+						case RemoteFunctionCalls.ADD_ROUTE:
 							if (!routesDeleted)
 							{
 								Routing.DeleteRoutes();
@@ -160,7 +160,7 @@ namespace JALVIVIK.VPNClient
 							rpcResponse += "{\"jsonrpc\": \"2.0\", \"result\": \"" + status + "\", \"id\": \"" + rpcId + "\"},";
 							break;
 
-						case "showmessage": 
+						case RemoteFunctionCalls.SHOW_MESSAGE: 
 							string text = "";
 							if (rpcParams["message"] != null) //check for nil is disabled
 							{
@@ -174,7 +174,7 @@ namespace JALVIVIK.VPNClient
 							rpcResponse += "{\"jsonrpc\": \"2.0\", \"result\": \"0\", \"id\": \"" + rpcId + "\"},";
 							break;
 
-						case "SetVmCnt":
+						case RemoteFunctionCalls.SET_VM_COUNT:
 							int cnt = 0;
 							if (rpcParams["count"] != null) //check for nil is disabled
 							{
@@ -185,7 +185,7 @@ namespace JALVIVIK.VPNClient
 							rpcResponse += "{\"jsonrpc\": \"2.0\", \"result\": \"0\", \"id\": \"" + rpcId + "\"},";
 							break;
 
-						case "ShowVmMessage":
+						case RemoteFunctionCalls.SHOW_VM_MESSAGE:
 							
 							string deviceName = "";
 							string vmName = "";
@@ -225,7 +225,7 @@ namespace JALVIVIK.VPNClient
 							rpcResponse += "{\"jsonrpc\": \"2.0\", \"result\": \"0\", \"id\": \"" + rpcId + "\"},";
 							break;
 
-						case "connectvpn":
+						case RemoteFunctionCalls.CONNECT_VPN:
 							SettingsManager settingsManager = new SettingsManager("", "");
 							if (settingsManager.GetRemoteVpnEnabledSelectedIndex() == 0)
                             {
@@ -274,7 +274,7 @@ namespace JALVIVIK.VPNClient
                                 rpcResponse += "{\"jsonrpc\": \"2.0\", \"result\": \"1\", \"id\": \"" + rpcId + "\"},";
                             }
 							break;
-						case "disconnectvpn":
+						case RemoteFunctionCalls.DISCONNECT_VPN:
 							if ((GlobalContext.VpnEngine != null))
 							{
 								if (GlobalContext.VpnEngine.CurrentState.State == VpnConnectionState.CONNECTED)
@@ -288,7 +288,7 @@ namespace JALVIVIK.VPNClient
                                 rpcResponse += "{\"jsonrpc\": \"2.0\", \"result\": \"1\", \"id\": \"" + rpcId + "\"},";
                             }
 							break;
-						case "reconnectvpn":
+						case RemoteFunctionCalls.RECONNECT_VPN:
 							if ((GlobalContext.VpnEngine != null))
 							{
 								if (GlobalContext.VpnEngine.CurrentState.State == VpnConnectionState.CONNECTED)
@@ -307,7 +307,7 @@ namespace JALVIVIK.VPNClient
 								rpcResponse += "{\"jsonrpc\": \"2.0\", \"result\": \"1\", \"id\": \"" + rpcId + "\"},";
 							}
 							break;
-						case "startxremote":
+						case RemoteFunctionCalls.START_XREMOTE:
 							string xremoteIP = "";
 							int xremotePort = 0;
 							int xremoteIPerfPort = 0;
