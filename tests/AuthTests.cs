@@ -14,7 +14,7 @@ using Xunit;
 namespace JALVIVIK.Tests
 {
     /// <summary>
-    /// Issue 8 (authentication method, smartcard PINs) and the pushed-call helpers of issue 7.
+    /// The authentication method, the smartcard PINs and the pushed-call helpers.
     /// Needs a display (xvfb) for the dialogs and the seeded registry (stubs/seed-registry).
     /// </summary>
     public class AuthTests

@@ -12,7 +12,7 @@ using Xunit;
 namespace JALVIVIK.Tests
 {
     /// <summary>
-    /// Issue 6: the client's start, its VPN page and its settings page. Needs a display (xvfb), the
+    /// The client's start, its VPN page and its settings page. Needs a display (xvfb), the
     /// seeded registry (stubs/seed-registry) and the native stand-ins (LD_LIBRARY_PATH=stubs/lib).
     /// Runs outside a private network namespace, where no TAP adapter can be made.
     /// </summary>

@@ -15,7 +15,7 @@ using Xunit;
 namespace JALVIVIK.Tests
 {
     /// <summary>
-    /// Issue 7: the calls the WWH server pushes, as the WWH engine hands them to HeartbeatClient.FunctionCallback.
+    /// The calls the WWH server pushes, as the WWH engine hands them to HeartbeatClient.FunctionCallback.
     /// Needs xvfb, the seeded registry and stubs/lib; outside a private network namespace (no TAP, no routes).
     /// </summary>
     public class HeartbeatCallTests
