@@ -433,7 +433,7 @@ namespace JALVIVIK.SCEP
 
         private bool CheckCertificate()
         {
-            X509Certificate2 ca = new X509Certificate2();
+            X509Certificate2 ca;
             if (!v3Mode)
             {
                 ca = new X509Certificate2(caFile);

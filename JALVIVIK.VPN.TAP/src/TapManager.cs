@@ -35,7 +35,7 @@ namespace JALVIVIK.VPN.TAP
     public void CleanUp()
     {
       this.inspector.UpdateAdapter();
-      TapAdapter adapter = new TapAdapter();
+      TapAdapter adapter;
       if (this.GetTapStatus(this.inspector, out adapter) != TapStatus.TAP_OK || adapter == null)
         return;
       this.factory.Remove(adapter);
@@ -104,7 +104,7 @@ namespace JALVIVIK.VPN.TAP
 
     private TapStatus GetTapStatus(TapInspector inspector)
     {
-      TapAdapter adapter = new TapAdapter();
+      TapAdapter adapter;
       return this.GetTapStatus(inspector, out adapter);
     }
 

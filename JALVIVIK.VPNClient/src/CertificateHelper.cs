@@ -181,8 +181,7 @@ namespace JALVIVIK.VPNClient
             X509Certificate2 cert = null;
 
 
-            WinSCard.SCConfig scConfig;
-            scConfig = new WinSCard.SCConfig();
+            WinSCard.SCConfig scConfig = new WinSCard.SCConfig();
 
             lRet = WinSCard.SCardEstablishContext(SCARD_SCOPE_USER, IntPtr.Zero, IntPtr.Zero, out hContext);
             if (lRet == SCARD_S_SUCCESS)
