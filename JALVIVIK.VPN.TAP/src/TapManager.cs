@@ -1,6 +1,5 @@
 using log4net;
 using System;
-using System.Collections.Generic;
 using System.Linq;
 
 namespace JALVIVIK.VPN.TAP
